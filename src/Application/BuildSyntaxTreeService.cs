@@ -1,6 +1,5 @@
 using Jalmenex.STLanguage.Domain;
 using Jalmenex.STLanguage.Domain.Analyzers;
-using Jalmenex.STLanguage.Domain.Interfaces;
 using Jalmenex.STLanguage.SyntaxTree;
 using StParser;
 using StParser.Parsers;

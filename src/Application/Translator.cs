@@ -10,7 +10,9 @@ using StParser.Expressions;
 using StParser.Types;
 using ArrayRange = STContext.Messages.ArrayRange;
 using FunctionBlockDocumentation = STContext.Messages.FunctionBlockDocumentation;
+using FunctionBlockTemplate = STContext.Messages.FunctionBlockTemplate;
 using FunctionDocumentation = STContext.Messages.FunctionDocumentation;
+using Function = STContext.Messages.Function;
 using Variable = Jalmenex.STLanguage.Domain.SyntaxTree.Variable;
 
 namespace Jalmenex.STLanguage.Application

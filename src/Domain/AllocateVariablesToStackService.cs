@@ -1,4 +1,5 @@
 using Jalmenex.STLanguage.Domain.Compilation;
+using Jalmenex.STLanguage.Domain.SyntaxTree;
 
 namespace Jalmenex.STLanguage.Domain;
 

@@ -257,9 +257,9 @@ namespace Jalmenex.STLanguage.Properties {
             }
         }
         
-        internal static string ProgramError_CycleConditionShouldBeOfBoolType {
+        internal static string ProgramError_ConditionMustBeOfTypeBool {
             get {
-                return ResourceManager.GetString("ProgramError_CycleConditionShouldBeOfBoolType", resourceCulture);
+                return ResourceManager.GetString("ProgramError_ConditionMustBeOfTypeBool", resourceCulture);
             }
         }
         

@@ -6,9 +6,7 @@ using StParser.Types;
 using Jalmenex.STLanguage.Domain;
 using Jalmenex.STLanguage.Domain.Compilation;
 using Jalmenex.STLanguage.Domain.Documentation;
-using Jalmenex.STLanguage.Domain.Extensions;
 using Jalmenex.STLanguage.Domain.SyntaxTree;
-using Extensions = Jalmenex.STLanguage.Domain.Extensions.Extensions;
 
 namespace Jalmenex.STLanguage.SourceModel;
 

@@ -1,6 +1,5 @@
 using Jalmenex.STLanguage.Domain.Compilation;
 using Jalmenex.STLanguage.Domain.SyntaxTree;
-using Jalmenex.STLanguage.Domain.SyntaxTree.DataTypes;
 
 namespace Jalmenex.STLanguage.Application.BoundaryObjects
 {

@@ -68,7 +68,7 @@ namespace Jalmenex.STLanguage.Application.Simulation
             }
 
             return new SimulationFunctionBlockVariable(simulationVariable.Value, identificator, 
-                variable.Type, name, simulationVariable.SourceFileId, isOutput: false);
+                variable.Type, name, simulationVariable.SourceFileId, isFixed: false);
         }
 
         private static SimulationVariable From(BaseSimulationFunctionBlockVariable variable)

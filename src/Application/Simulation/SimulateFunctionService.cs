@@ -8,6 +8,7 @@ using STContext.Messages;
 using Jalmenex.STLanguage.Application.BoundaryObjects;
 using Jalmenex.STLanguage.Backend.Environments;
 using Jalmenex.STLanguage.Domain.SyntaxTree;
+using Variable = Jalmenex.STLanguage.Domain.SyntaxTree.Variable;
 
 namespace Jalmenex.STLanguage.Application.Simulation;
 
@@ -118,7 +119,7 @@ public sealed class SimulateFunctionService
         {
             if (type is not ArrayType arrayType)
             {
-                return new SimulationFunctionVariable(variableName, stackReader(), type, isOutput: false);
+                return new SimulationFunctionVariable(variableName, stackReader(), type, isFixed: false);
             }
 
             return new SimulationFunctionArrayVariable(variableName, type, ReadArrayFromStack(arrayType));

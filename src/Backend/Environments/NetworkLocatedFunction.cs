@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using DomainTemplates;
 using Jalmenex.STLanguage.Domain.Compilation;
+using Jalmenex.STLanguage.Domain.SyntaxTree;
 
 namespace Jalmenex.STLanguage.Backend.Environments
 {

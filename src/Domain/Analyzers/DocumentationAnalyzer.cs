@@ -11,7 +11,7 @@ namespace Jalmenex.STLanguage.Domain.Analyzers
         private readonly string[] _validTagNames;
 
 
-        public DocumentationAnalyzer(string[] validTagNames)
+        public DocumentationAnalyzer(params string[] validTagNames)
         {
             _validTagNames = validTagNames;
         }

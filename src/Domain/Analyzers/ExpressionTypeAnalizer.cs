@@ -127,9 +127,9 @@ public class ExpressionTypeAnalizer : IExpressionAnalizer
     private IEnumerable<ProgramError> AnalizeArrayIndexInvocationExpression(SyntaxNode node, ArrayIndexInvocationExpression ai, ProgramEnvironment environment)
     {
         var errors0 = AnalizeChildren(node, environment);
-        foreach (var error in errors0)
+        foreach (var childError in errors0)
         {
-            yield return error;
+            yield return childError;
         }
 
         foreach (SyntaxNode child in node.Children.Skip(1).Where(c => !StType.Int.AreEquivalent(c.Type)))
@@ -442,9 +442,9 @@ public class ExpressionTypeAnalizer : IExpressionAnalizer
     private IEnumerable<ProgramError> AnalyzeFbOutArrayVariableAssignment(SyntaxNode node, IdentifierArrayVariableAccessByDotExpression expression, ProgramEnvironment environment)
     {
         var errors0 = AnalizeChildren(node, environment);
-        foreach (var error in errors0)
+        foreach (var childError in errors0)
         {
-            yield return error;
+            yield return childError;
         }
 
         var fbIdentifierName = expression.IdentifierNameBeforeDot;

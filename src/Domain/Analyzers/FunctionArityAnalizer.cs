@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using STLanguage = Jalmenex.STLanguage.Properties.Resources;
 using StParser;
 using StParser.Expressions;
 using StParser.Types;
@@ -9,6 +8,7 @@ using System;
 
 namespace Jalmenex.STLanguage.Domain.Analyzers
 {
+    using STLanguage = Jalmenex.STLanguage.Properties.Resources;
     public class FunctionArityAnalizer : IExpressionAnalizer
     {
 

@@ -1,12 +1,12 @@
 using System.Collections.Generic;
 using System.Linq;
-using STLanguage = Jalmenex.STLanguage.Properties.Resources;
 using StParser;
 using StParser.Statements;
 using Jalmenex.STLanguage.SyntaxTree;
 
 namespace Jalmenex.STLanguage.Domain.Analyzers
 {
+    using STLanguage = Jalmenex.STLanguage.Properties.Resources;
     public class FunctionBlockAnalizer : IExpressionAnalizer
     {        
         public IEnumerable<ProgramError> Analize(SyntaxNode node, ProgramEnvironment environment)

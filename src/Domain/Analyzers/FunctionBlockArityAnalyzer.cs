@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using StParser;
-using STLanguage = Jalmenex.STLanguage.Properties.Resources;
 using Jalmenex.STLanguage.SyntaxTree;
 using Jalmenex.STLanguage.Domain.SyntaxTree;
 using StParser.Statements;
@@ -13,6 +12,7 @@ using Jalmenex.STLanguage.Domain.Compilation;
 
 namespace Jalmenex.STLanguage.Domain.Analyzers
 {
+    using STLanguage = Jalmenex.STLanguage.Properties.Resources;
     internal class FunctionBlockArityAnalyzer : IExpressionAnalizer
     {
         public IEnumerable<ProgramError> Analize(SyntaxNode node, ProgramEnvironment environment)

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using STLanguage = Jalmenex.STLanguage.Properties.Resources;
 using StParser;
 using StParser.Statements;
 using Jalmenex.STLanguage.SyntaxTree;
@@ -8,6 +7,7 @@ using Jalmenex.STLanguage.Domain.Compilation;
 
 namespace Jalmenex.STLanguage.Domain.Analyzers
 {
+    using STLanguage = Jalmenex.STLanguage.Properties.Resources;
     public class FunctionPositionAnalizer : IExpressionAnalizer
     {        
         public IEnumerable<ProgramError> Analize(SyntaxNode node, ProgramEnvironment environment)

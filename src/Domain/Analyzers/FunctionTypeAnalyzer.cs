@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using STLanguage = Jalmenex.STLanguage.Properties.Resources;
 using StParser;
 using StParser.Types;
 using StParser.Statements;
@@ -7,6 +6,7 @@ using Jalmenex.STLanguage.SyntaxTree;
 
 namespace Jalmenex.STLanguage.Domain.Analyzers
 {
+    using STLanguage = Jalmenex.STLanguage.Properties.Resources;
     public class FunctionTypeAnalyzer : IExpressionAnalizer
     {        
         public IEnumerable<ProgramError> Analize(SyntaxNode node, ProgramEnvironment environment)

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using STLanguage = Jalmenex.STLanguage.Properties.Resources;
 using StParser;
 using StParser.Statements;
 using Jalmenex.STLanguage.SyntaxTree;
@@ -8,6 +7,7 @@ using System;
 
 namespace Jalmenex.STLanguage.Domain.Analyzers
 {
+    using STLanguage = Jalmenex.STLanguage.Properties.Resources;
     public class FunctionVariablesNamesDuplicationAnalizer : IExpressionAnalizer
     {
         public IEnumerable<ProgramError> Analize(SyntaxNode node, ProgramEnvironment environment)

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 
-using STLanguage = Jalmenex.STLanguage.Properties.Resources;
 
 using StParser;
 using StParser.Expressions;
@@ -11,6 +10,7 @@ using Jalmenex.STLanguage.SyntaxTree;
 
 namespace Jalmenex.STLanguage.Domain.Analyzers
 {
+    using STLanguage = Jalmenex.STLanguage.Properties.Resources;
     public class IfStatementAnalizer : IExpressionAnalizer
     {        
         public IEnumerable<ProgramError> Analize(SyntaxNode node, ProgramEnvironment environment)

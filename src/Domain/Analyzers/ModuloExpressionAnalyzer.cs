@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 
-using STLanguage = Jalmenex.STLanguage.Properties.Resources;
 
 using StParser;
 using StParser.Types;
@@ -9,6 +8,7 @@ using Jalmenex.STLanguage.SyntaxTree;
 
 namespace Jalmenex.STLanguage.Domain.Analyzers
 {
+    using STLanguage = Jalmenex.STLanguage.Properties.Resources;
     internal sealed class ModuloExpressionAnalyzer : IExpressionAnalizer
     {
         public IEnumerable<ProgramError> Analize(SyntaxNode node, ProgramEnvironment environment)

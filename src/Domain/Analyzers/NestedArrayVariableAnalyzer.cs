@@ -3,11 +3,9 @@ namespace Jalmenex.STLanguage.Domain.Analyzers
     using Jalmenex.STLanguage.Domain.Compilation;
     using Jalmenex.STLanguage.Domain.SyntaxTree;
     using Jalmenex.STLanguage.SyntaxTree;
-    using Jalmenex.STLanguage.SyntaxTree.Node;
     using StParser;
     using StParser.Assignment;
     using StParser.Expressions;
-    using StParser.Operations;
     using StParser.Statements;
     using StParser.Types;
 

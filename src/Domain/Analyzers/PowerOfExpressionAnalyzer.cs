@@ -1,10 +1,8 @@
 namespace Jalmenex.STLanguage.Domain.Analyzers
 {
     using Jalmenex.STLanguage.SyntaxTree;
-    using Jalmenex.STLanguage.SyntaxTree.Node;
     using StParser;
     using StParser.Expressions;
-    using StParser.Operations;
     using StParser.Types;
     /// <summary>
     /// Reports the power operation when either operand has the Int type; only when neither is Int

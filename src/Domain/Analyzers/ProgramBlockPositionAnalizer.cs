@@ -1,7 +1,6 @@
 namespace Jalmenex.STLanguage.Domain.Analyzers
 {
     using Jalmenex.STLanguage.SyntaxTree;
-    using Jalmenex.STLanguage.SyntaxTree.Node;
     using StParser;
     using StParser.Expressions;
     using StParser.Statements;

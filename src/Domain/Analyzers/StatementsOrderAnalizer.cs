@@ -3,13 +3,13 @@ using Jalmenex.STLanguage.SyntaxTree;
 using System.Collections.Generic;
 using System.Linq;
 
-using STLanguage = Jalmenex.STLanguage.Properties.Resources;
 
 using StParser;
 using StParser.Statements;
 
 namespace Jalmenex.STLanguage.Domain.Analyzers
 {
+    using STLanguage = Jalmenex.STLanguage.Properties.Resources;
     public class StatementsOrderAnalizer : IExpressionAnalizer
     {
         public IEnumerable<ProgramError> Analize(SyntaxNode node, ProgramEnvironment environment)

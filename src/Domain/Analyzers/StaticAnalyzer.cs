@@ -5,7 +5,6 @@ namespace Jalmenex.STLanguage.Domain.Analyzers
     using Jalmenex.STLanguage.Domain.SyntaxTree;
     using Jalmenex.STLanguage.SourceModel;
     using Jalmenex.STLanguage.SyntaxTree;
-    using Jalmenex.STLanguage.SyntaxTree.Node;
     using StParser;
     using StParser.Statements;
     using StParser.Types;

@@ -1,5 +1,4 @@
 using Jalmenex.STLanguage.SyntaxTree;
-using Jalmenex.STLanguage.SyntaxTree.Node;
 
 namespace Jalmenex.STLanguage.Domain.Analyzers
 {

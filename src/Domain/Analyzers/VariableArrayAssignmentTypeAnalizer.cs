@@ -2,7 +2,6 @@ namespace Jalmenex.STLanguage.Domain.Analyzers
 {
     using Jalmenex.STLanguage.Domain.SyntaxTree;
     using Jalmenex.STLanguage.SyntaxTree;
-    using Jalmenex.STLanguage.SyntaxTree.Node;
     using StParser;
     using StParser.Expressions;
     using StParser.Statements;

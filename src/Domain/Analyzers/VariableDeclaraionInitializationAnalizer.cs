@@ -6,7 +6,6 @@ using System.Linq;
 using StParser;
 using StParser.Expressions;
 using Jalmenex.STLanguage.Properties;
-using Jalmenex.STLanguage.Compilation;
 using Jalmenex.STLanguage.Domain.Compilation;
 using Jalmenex.STLanguage.SyntaxTree;
 

@@ -7,10 +7,10 @@ using Jalmenex.STLanguage.Domain.SyntaxTree.Symbols;
 using Jalmenex.STLanguage.SyntaxTree;
 using StParser;
 using StParser.Statements;
-using Properties = Jalmenex.STLanguage.Properties.Resources;
 
 namespace Jalmenex.STLanguage.Domain.Compilation
 {
+    using Properties = Jalmenex.STLanguage.Properties.Resources;
     /// <summary>
     /// A compiled function or function block, with its pins, variables, symbols and errors.
     /// Identity comes from SourceFileId alone.

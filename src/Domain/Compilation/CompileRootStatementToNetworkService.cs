@@ -2,7 +2,6 @@ using Jalmenex.STLanguage.Backend;
 using Jalmenex.STLanguage.Domain.Compilation;
 using Jalmenex.STLanguage.Domain.Compilation.Operations;
 using Jalmenex.STLanguage.Properties;
-using StParser.Interfaces;
 using StParser.Statements;
 using System;
 namespace Jalmenex.STLanguage.Domain.Compilation

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Jalmenex.STLanguage.Backend;
 using Jalmenex.STLanguage.Domain.Compilation.Operations;
-using Jalmenex.STLanguage.Domain.Network;
 using Jalmenex.STLanguage.Domain.SyntaxTree;
 using StParser.Assignment;
 using StParser.Expressions;

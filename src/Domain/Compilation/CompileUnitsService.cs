@@ -2,7 +2,6 @@ namespace Jalmenex.STLanguage.Domain.Compilation
 {
     using Backend;
     using DomainTemplates;
-    using Backend.MessageHandler.Requests;
     using Operations;
     using StParser.Statements;
     using StParser.Types;

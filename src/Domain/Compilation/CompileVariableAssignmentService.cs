@@ -2,6 +2,7 @@ namespace Jalmenex.STLanguage.Domain.Compilation
 {
     using Backend;
     using Operations;
+    using StParser;
     using StParser.Types;
     using StParser.Statements;
     using SyntaxTree;

@@ -6,7 +6,6 @@
  */
 using System;
 using DomainTemplates;
-using StParser.Extensions;
 using StParser.Types;
 
 namespace Jalmenex.STLanguage.Domain.Simulation;

@@ -5,7 +5,6 @@
  */
 using System;
 using DomainTemplates;
-using StParser.Extensions;
 using StParser.Types;
 
 namespace Jalmenex.STLanguage.Domain.Simulation;

@@ -9,12 +9,10 @@
  * expecting constants there by then, and RemoveVariablesByNetworkNumber drops those variables
  * again. Reset returns all state to its start and keeps only the main unit's variables.
  */
-using EvnoVia.STContext.Messages.Runtime;
-using Jalmenex.STLanguage.AppSrc.Simulation;
 using Jalmenex.STLanguage.Backend.Environments;
+using DomainTemplates;
 using Jalmenex.STLanguage.Domain.Compilation;
 using Jalmenex.STLanguage.Domain.SyntaxTree;
-using Jalmenex.STLanguage.Domain.Translation;
 using Jalmenex.STLanguage.Properties;
 using StParser.Types;
 using IFunction = Jalmenex.STLanguage.Domain.SyntaxTree.IFunction;

@@ -55,7 +55,7 @@ namespace Jalmenex.STLanguage.Domain.SyntaxTree.Symbols
                 VariableExpression { } v when !(IsPartOfAssignment_WithFbDescriptor(v, node)) => From(v, v.Name, environment),
                 AssignmentStatement { Target: IFunctionBlockAccessAssignmentTarget { } fba } statement 
                     when IsFbAssignment(statement, node) => From(fba, statement, environment),
-                AssignmentStatement { Target: IFunctionBlockAccessAssignmentTarget { } fba} statement => From(fba, statement, environment, statement.Offset, statement.Column),
+                AssignmentStatement { Target: IFunctionBlockAccessAssignmentTarget { } fba} statement => From(statement, fba, environment, statement.Offset, statement.Column),
                 AssignmentStatement statement when IsVariableAssignment(statement, node) =>
                     From(statement, (IVariableAccessByDotExpression)statement.Expression, environment),
                 AssignmentStatement { Expression: IVariableAccessByDotExpression accessByDotExpression } statement =>

@@ -1,0 +1,6 @@
+namespace Jalmenex.STLanguage.Application;
+
+public interface IDateTimeProvider
+{
+    DateTime GetCurrentDateTime();
+}

@@ -1,0 +1,8 @@
+namespace Jalmenex.STLanguage.Domain.Compilation;
+
+public interface IStackLocatedVariableRepository
+{
+    void Store(StackLocatedVariable variable, ProgramNetwork programNetwork);
+
+    int GetStackPosition(string variableName, ProgramNetwork programNetwork);
+}

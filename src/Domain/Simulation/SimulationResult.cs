@@ -1,0 +1,10 @@
+namespace Jalmenex.STLanguage.Domain.Simulation;
+
+/// <summary>
+/// Result of executing one p-code instruction.
+/// </summary>
+public enum SimulationResult
+{
+    InProgress,
+    Completed
+}
