@@ -111,12 +111,10 @@ internal sealed partial class ParseRun
         return false;
     }
 
-    private void ExpectSemicolon() => Expect(Semicolon);
-
     // From the start element to the last consumed token.
     private CodeSpan From(ICodeElement start) => CodeSpan.Between(start, _previous);
 
-    private CodeSpan AfterPrevious() => _position == 0
+    private CodeSpan AfterPrevious() => _position == 0 || _previous.Value.Contains('\n')
         ? CodeSpan.Empty(Current)
         : new CodeSpan(_previous.Offset + _previous.Length, 0, _previous.Line, _previous.Column + _previous.Length);
 
@@ -447,7 +445,7 @@ internal sealed partial class ParseRun
         if (Accept(Assign))
             defaultValue = Is(LeftBracket) ? ParseArrayInitializer() : ParseExpression();
         var span = From(names[0]);
-        ExpectSemicolon();
+        Expect(Semicolon);
         return type is ArrayTypeStatement arrayType
             ? new ArrayDeclarationStatement(span, namesSpan, names.ToArray(), arrayType, defaultValue, documentation.ToArray())
             : new DeclarationStatement(span, namesSpan, names.ToArray(), type, defaultValue, documentation.ToArray());
@@ -558,15 +556,15 @@ internal sealed partial class ParseRun
                 return [ParseRepeat()];
             case Exit:
                 Next();
-                ExpectSemicolon();
+                Expect(Semicolon);
                 return [new ExitStatement(CodeSpan.Of(start))];
             case Continue:
                 Next();
-                ExpectSemicolon();
+                Expect(Semicolon);
                 return [new ContinueStatement(CodeSpan.Of(start))];
             case Return:
                 Next();
-                ExpectSemicolon();
+                Expect(Semicolon);
                 return [new ReturnStatement(CodeSpan.Of(start))];
             case Identifier:
                 return ParseIdentifierStatement();
@@ -770,7 +768,7 @@ internal sealed partial class ParseRun
         }
         var expression = ParseExpression();
         var span = From(first);
-        ExpectSemicolon();
+        Expect(Semicolon);
         return [new AssignmentStatement(span, targetSpan, target, expression, targetNodes)];
     }
 
@@ -798,7 +796,7 @@ internal sealed partial class ParseRun
         }
         Expect(RightParen);
         var span = From(nameSpan);
-        ExpectSemicolon();
+        Expect(Semicolon);
         var call = new IdentifierInvocationStatement(span, nameSpan, name, inputs.ToArray(), outputs.ToArray());
         return [.. inputs, call, .. outputs];
     }

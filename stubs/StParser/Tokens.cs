@@ -138,11 +138,18 @@ public class Lexer
             var (length, type) = Scan(text, i);
             var value = text.Substring(i, length);
             tokens.Add(new Token(i, line, column, value, type));
-            // Only block comments and unclosed strings can run over several lines.
-            foreach (char ch in value)
+            // Only block comments run over several lines.
+            for (int k = 0; k < value.Length; k++)
             {
-                if (ch == '\n') { line++; column = 1; }
-                else if (ch != '\r') column++;
+                if (value[k] == '\n' || (value[k] == '\r' && At(value, k + 1) != '\n'))
+                {
+                    line++;
+                    column = 1;
+                }
+                else if (value[k] != '\r')
+                {
+                    column++;
+                }
             }
             i += length;
         }
@@ -201,8 +208,8 @@ public class Lexer
         {
             // Strings are not part of the language: one token for the parser to report.
             i++;
-            while (i < text.Length && text[i] != c && text[i] != '\n') i++;
-            return (Math.Min(i + 1, text.Length) - start, TokenType.Unspecified);
+            while (i < text.Length && text[i] != c && text[i] != '\n' && text[i] != '\r') i++;
+            return ((At(text, i) == c ? i + 1 : i) - start, TokenType.Unspecified);
         }
         foreach (var (op, type) in TokenTypeExtensions.Operators)
         {
