@@ -106,14 +106,14 @@ public class AddCompilationUnitService : IAddCompilationUnitService
             tree => CompilationUnit.FromTree(tree, _symbolAnalizer.SelectSymbolsFromTree(tree), 
                 UnitType.FunctionBlock)).ToList();
 
-        // Checks run before Store, so a unit that fails name overlap, declaration or rule checks
-        // is not stored; units handled earlier in the loop stay stored.
+        // Checks run before Store, so the stored unit carries its name overlap, declaration and
+        // rule errors.
         void StoreUnit(CompilationUnit unit)
         {
             _analyseNameOverlappingErrorExistance.AnalyseUnit(unit);
 
             unit.CheckDeclaration();
-            _enforceCompilationUnitRules.EnforceTo(unit);
+            unit.AddErrors(_enforceCompilationUnitRules.EnforceTo(unit));
             _unitsRepo.Store(unit);
         }
 

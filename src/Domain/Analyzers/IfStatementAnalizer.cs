@@ -28,11 +28,10 @@ namespace Jalmenex.STLanguage.Domain.Analyzers
             foreach (var elsif in node.Children.Where(n => n.InnerNode is ElseIfStatement))
             {
                 // Each ELSIF's condition is taken as its first expression child.
-                if (elsif.Children.First(ch => ch.InnerNode is IExpression).Type != StType.Bool)
+                var condition = elsif.Children.First(ch => ch.InnerNode is IExpression);
+                if (condition.Type != StType.Bool)
                 {
-                    // ELSIF errors are positioned at the IF condition, not at the ELSIF's own
-                    // condition.
-                    yield return new ProgramError(ifStatement.Condition, STLanguage.ProgramError_ElsifConditionShouldBeOfBoolType, environment.SourceFileId);
+                    yield return new ProgramError(condition.InnerNode, STLanguage.ProgramError_ElsifConditionShouldBeOfBoolType, environment.SourceFileId);
                 }
             }
         }

@@ -19,9 +19,7 @@ namespace Jalmenex.STLanguage.Domain.Snippets
             if (textBeforeTrimmed.Length == docSymbol.Length && textBeforeTrimmed.Equals(docSymbol, StringComparison.OrdinalIgnoreCase))
                 return textBeforeTrimmed;
             var i = textInLineBeforeCaretPosition.Length - 1;
-            // Stops at index 0 without testing it, so a word starting at the first character loses
-            // that character.
-            while (i > 0 && char.IsLetterOrDigit(textInLineBeforeCaretPosition[i]))
+            while (i >= 0 && char.IsLetterOrDigit(textInLineBeforeCaretPosition[i]))
             {
                 i--;
             }
