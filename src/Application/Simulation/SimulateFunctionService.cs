@@ -85,12 +85,12 @@ public sealed class SimulateFunctionService
         var stackReader = CreateStackReader();
 
         // Order matters: the shared reader consumes the stack in sequence, so the result slot is
-        // read first, then arguments by StackPosition.
+        // read first, then arguments from the highest StackPosition down, in declaration order.
         var functionResult = CreateSimulatedOutputVariable(function.Type, function.Name);
 
         // Stack variables with no matching argument name are dropped by OfType and consume no
         // slot.
-        var arguments = networkFunction.Variables.OrderBy(item => item.StackPosition).Select(
+        var arguments = networkFunction.Variables.OrderByDescending(item => item.StackPosition).Select(
             stackVariable => function.Arguments.FirstOrDefault(item => AreNamesEqual(stackVariable.Name, item.Name)))
             .OfType<Variable>().Select(inputVariable => CreateSimulatedInputVariable(inputVariable.Type, 
                 inputVariable.Name, function.Name));

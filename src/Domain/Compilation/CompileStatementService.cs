@@ -248,6 +248,7 @@ namespace Jalmenex.STLanguage.Domain.Compilation
             var currentNetwork = (ushort)programNetwork.Number;
             var loopStart = new FbLabelData(currentNetwork, networkOperations.LastOpOffset);
             CompileBlocksBody(repeatStatement, environments, networkOperations, programNetwork);
+            var conditionStart = new FbLabelData(currentNetwork, networkOperations.LastOpOffset);
             _compileExpressionTree.Compile(repeatStatement.Condition, environments, programNetwork, networkOperations, StType.Bool);
             var jumpToOutOfRepeatOp = new PostfixOperation(OpCode.JumpNot, uint.MaxValue, -1, repeatStatement.Line);
             networkOperations.Add(jumpToOutOfRepeatOp);
@@ -259,7 +260,7 @@ namespace Jalmenex.STLanguage.Domain.Compilation
 
             foreach (var continueOperation in continueUsageInScope)
             {
-                continueOperation.Patch(loopStart.ToArgument());
+                continueOperation.Patch(conditionStart.ToArgument());
             }
 
             foreach (var exitOperation in exitUsageInScope)

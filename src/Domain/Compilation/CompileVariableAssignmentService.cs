@@ -39,7 +39,7 @@ namespace Jalmenex.STLanguage.Domain.Compilation
                         // Copies arraySize slots from the top of the stack into the variable, then
                         // drops them, so the net change is minus arraySize.
                         networkOperations.Add(new MultiargPrefixOperation(OpCode.StackToStack,
-                                                new ushort[] { arraySize, varAddress, arraySize }, 0, aStm.Line));
+                                                new ushort[] { 0, varAddress, arraySize }, 0, aStm.Line));
                         networkOperations.Add(new PrefixOperation(OpCode.MultiDrop, arraySize, -arraySize, aStm.Line));
                         break;
 

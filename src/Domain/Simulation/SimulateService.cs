@@ -61,11 +61,11 @@ namespace Jalmenex.STLanguage.Domain.Simulation
 			data.Environment.InitializeFunctionVariables(networkPointer);
 			RunSingleNetwork(data);
 			var result = new uint[bytesSize];
-			// The stack top is the last output cell, so cells are stored from the end. For 3
-			// cells, the first pop goes into result[2] and the third into result[0].
+			// The stack top is the first output cell, as with every array on the stack, so the
+			// first pop goes into result[0].
 			for (var i = 0; i < bytesSize; i++)
 			{
-				result[bytesSize - 1 - i] = data.Environment.Stack.PopValue(data.Environment);
+				result[i] = data.Environment.Stack.PopValue(data.Environment);
 			}
 
 			var resultBytes = new byte[bytesSize * sizeof(uint)];
@@ -773,9 +773,9 @@ namespace Jalmenex.STLanguage.Domain.Simulation
 				}
 			}
 
-			// Only the first destination cell decides the mode. A call address counts as a
-			// constant here.
-			if (IsCellConstant(data.Environment.Stack.GetElementByIndex(destinationCellIndex)))
+			// Only the first source cell decides the mode: a variable is loaded into the reserved
+			// top cells, and computed values are stored into the variable at the destination.
+			if (IsCellVariable(data.Environment.Stack.GetElementByIndex(sourceCellIndex)))
 			{
 				ReplaceConstantCells();
 			}
