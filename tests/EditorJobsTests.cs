@@ -308,6 +308,20 @@ public class EditorJobsTests
         Assert.Equal("definition@counter:4:5 usage@twice:11:11", At(twice, "increment :="));
         Assert.Equal("", At(twice, "END_FUNCTION_BLOCK"));
         Assert.Empty(host.Module.GetActionsForUnit(Guid.NewGuid().ToString(), 0, 0));
+
+        // Letter case does not split a variable, even one that is not declared.
+        var typo = Doc(Function("typo", "typo := y + Y;"), "typo");
+        host.Module.AddUnitsBySources([typo], []);
+        names[typo.FileId] = "typo";
+        Assert.Equal("rename2 usage@typo:5:13 usage@typo:5:17", At(typo, "Y;"));
+
+        // An instance of a system block that the program opened again no longer holds gets no actions.
+        var pulse = Doc(Block("pulse_gen", "", "o := i;"), "pulse_gen");
+        var user = Doc(Block("pulse_user", "VAR\n    p : pulse_gen;\nEND_VAR\n", "p(i := i, o => o);"), "pulse_user");
+        new Host().Module.InitialiseBySources([], [user], [pulse], []);
+        var reopened = new Host();
+        reopened.Module.InitialiseBySources([], [user], [], []);
+        Assert.Empty(reopened.Module.GetActionsForUnit(user.FileId, user.Code.IndexOf("pulse_gen;", StringComparison.Ordinal) + 1, 0));
     }
 
     [Fact]
@@ -385,5 +399,10 @@ public class EditorJobsTests
         Assert.Equal(network.Emit(), compiled.Code);
         var symbol = host.Units.LoadBySourceFileId(square.FileId)!.Symbols.First();
         Assert.Equal(new CompilationUnitUsage(Guid.Parse(square.FileId), 2, 9, "square", 6), Translator.To(symbol, "square"));
+
+        // A default written as NOT TRUE is reported as an error, and reaches the host as FALSE.
+        host.Module.AddUnitsBySources([], [Doc(Block("negated", "VAR\n    b : BOOL := NOT TRUE;\nEND_VAR\n", "o := i;"), "negated")]);
+        var negated = host.Received.OfType<FunctionBlockChangedEvent>().Last().FunctionBlock;
+        Assert.Equal(BitConverter.GetBytes(0), negated.GlobalVariables.Single(v => v.Name == "b").DefaultValue);
     }
 }

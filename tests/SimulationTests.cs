@@ -9,6 +9,7 @@ using Jalmenex.STLanguage.Domain.Compilation;
 using Jalmenex.STLanguage.Domain.Simulation;
 using Jalmenex.STLanguage.Example;
 using Jalmenex.STLanguage.Infrastructure.Adapters;
+using Jalmenex.STLanguage.Infrastructure.Adapters.Compilation;
 using Jalmenex.STLanguage.Infrastructure.Details;
 using Jalmenex.STLanguage.SourceModel;
 using StParser.Types;
@@ -131,6 +132,26 @@ public class SimulationTests
     }
 
     [Fact]
+    public void CompileProgram_ReadingAnArrayElementOfAnotherInstance_TakesNoExtraStack()
+    {
+        const string inner = "FUNCTION_BLOCK inner\nVAR_INPUT i : UDINT; END_VAR\nVAR_OUTPUT cp : ARRAY[1..3] OF UDINT; END_VAR\ncp[1] := i;\nEND_FUNCTION_BLOCK";
+        int StackOfOuter(string body) => NetworkOf(HostWith(inner, "FUNCTION_BLOCK outer\nVAR_INPUT i : UDINT; END_VAR\nVAR_OUTPUT o : UDINT; END_VAR\n" +
+            "VAR n : inner; END_VAR\n" + body + "\nEND_FUNCTION_BLOCK").Module.CompileProgram().CompiledNetworks, "outer").StackSize;
+
+        Assert.Equal(StackOfOuter("o := n.cp[1];"), StackOfOuter("o := n.cp[1];\no := n.cp[2];\no := n.cp[3];"));
+    }
+
+    [Fact]
+    public void ProgramNetworkRepository_FindsANetworkWhateverTheCaseOfItsName()
+    {
+        var repository = new ProgramNetworkRepository();
+
+        repository.Store(new BusyProgramNetwork("Counter", new ProgramNetwork(4)));
+
+        Assert.Equal(new ProgramNetwork(4), repository.GetByStatementName("Counter"));
+    }
+
+    [Fact]
     public void CompileProgram_LeavesOutAUnitWithErrorsAndTheUnitsThatCallIt()
     {
         var host = new Host();
@@ -181,6 +202,7 @@ public class SimulationTests
     [InlineData("a / b", 10u, 0u, 0u)]
     [InlineData("a MOD b", 10u, 0u, 0u)]
     [InlineData("(a + b) * 2 - a / b MOD 2", 10u, 3u, 25u)]
+    [InlineData("-b + a", 10u, 3u, 7u)]
     public void UdintArithmetic_WrapsAndGivesZeroForDivisionByZero(string expression, uint a, uint b, uint expected)
     {
         Assert.Equal(expected, Run($"FUNCTION f : UDINT\nVAR_INPUT a, b : UDINT; END_VAR\nf := {expression};\nEND_FUNCTION", a, b));
@@ -432,6 +454,32 @@ public class SimulationTests
         Assert.Equal(new uint[] { 4, 7, 6 }, Value(host, result, "inner", 2, "arr"));
         Assert.Equal(new uint[] { 14, 10 }, Value(host, result, "inner", 2, "hist"));
         Assert.Equal(new uint[] { 4 }, Value(host, result, "inner", 2, "flags"));
+    }
+
+    [Fact]
+    public void FunctionBlockArrayVariable_KeepsPinnedElementsOnAWholeArrayPopAndResetsToItsInitialValues()
+    {
+        var host = HostWith("FUNCTION_BLOCK arrays\nVAR_INPUT i : UDINT; END_VAR\nVAR_OUTPUT a : ARRAY[0..2] OF UDINT; w : ARRAY[0..1] OF UDINT; END_VAR\n" +
+                            "a := a;\nEND_FUNCTION_BLOCK");
+        SimulationFunctionBlockArrayVariable Array(string name, byte[] value, int elementSize) => new(value, new FbVariableIdentificator(0, 1),
+            (ArrayType)host.Units.LoadFunctionBlockBySourceFileId(Id("arrays")).GetAllGlobalVariables().Single(v => v.Name == name).Type,
+            new VariableName(name, "arrays"), Id("arrays"), elementSize);
+        var environment = new SimulationEnvironment(null!, new Dictionary<int, string>(), new Dictionary<int, Backend.Environments.NetworkLocatedFunction>(), Id("arrays"));
+
+        // Three 2-byte elements, the second pinned, take the words 0x00080009 and 7 from the stack.
+        var packed = Array("a", [1, 0, 2, 0, 3, 0], 2);
+        packed.FixValueByIndex(1);
+        Array("w", new uint[] { 0x00080009, 7 }.SelectMany(BitConverter.GetBytes).ToArray(), 4).PushValueToStack(environment.Stack);
+        packed.UpdateValueFromStack(environment);
+        Assert.Equal(new byte[] { 9, 0, 2, 0, 7, 0 }, packed.GetValue());
+
+        // A reset goes back to the values the variable was built with, also after an edit made since an earlier reset.
+        var plain = Array("a", new uint[] { 1, 2, 3 }.SelectMany(BitConverter.GetBytes).ToArray(), 4);
+        plain.UpdateDisplayedValueByIndex(5u, 0);
+        plain.ResetValueToDefault();
+        plain.UpdateDisplayedValueByIndex(6u, 0);
+        plain.ResetValueToDefault();
+        Assert.Equal(new uint[] { 1, 2, 3 }.SelectMany(BitConverter.GetBytes), plain.GetValue());
     }
 
     // ---- J14: the clock

@@ -294,13 +294,11 @@ namespace Jalmenex.STLanguage.Application
             FunctionBlockInstanceTypeSymbol fbit,
             IReadOnlyCollection<ISymbol> symbols)
         {
-            // It throws when the type names a function block with no visible declaration, so a
-            // caret on an instance of an unknown type raises an exception instead of returning no
-            // actions.
+            // A type that names a function block with no visible declaration gives no actions.
             FunctionBlockDeclarationSymbol fbd = symbols
                 .OfType<FunctionBlockDeclarationSymbol>()
-                .FirstOrDefault(item => string.Equals(item.FunctionBlock.Name, fbit.Type, StringComparison.OrdinalIgnoreCase))
-                    ?? throw new InvalidOperationException();
+                .FirstOrDefault(item => string.Equals(item.FunctionBlock.Name, fbit.Type, StringComparison.OrdinalIgnoreCase));
+            if (fbd is null) return Enumerable.Empty<CodeAction>();
 
             // Unlike the declaration handler, instances located in system units are left out here.
             List<ISymbol> usages = symbols
@@ -460,13 +458,12 @@ namespace Jalmenex.STLanguage.Application
         }
 
         /// <summary>
-        /// Names are compared with ordinal, case-sensitive equality here, whereas the function
-        /// block overload below ignores case. Two variables with the same name and type count as
-        /// one variable.
+        /// Names are compared ignoring case, as in the function block overload below. Two variables
+        /// with the same name and type count as one variable.
         /// </summary>
         private static bool IsSymbolsForOneVariable(IVariableSymbol symbol1, IVariableSymbol symbol2)
         {
-            return symbol1.VariableName == symbol2.VariableName &&
+            return symbol1.VariableName.Equals(symbol2.VariableName, StringComparison.OrdinalIgnoreCase) &&
                 symbol1.VariableType == symbol2.VariableType;
         }
 

@@ -338,7 +338,10 @@ namespace Jalmenex.STLanguage.Application
                 result = BitConverter.GetBytes(fe.Value);
             else if (expression is BooleanExpression be)
                 result = BitConverter.GetBytes(be.Value ? 1 : 0);
-            else if (expression is NotExpression ne) result = To(ne.Children.FirstOrDefault(), variableType);
+            else if (expression is NotExpression ne)
+                result = To(ne.Children.FirstOrDefault(), variableType) is { } operand
+                    ? BitConverter.GetBytes(BitConverter.ToInt32(operand) == 0 ? 1 : 0)
+                    : null;
             else if (expression is InvalidExpression || expression == null)
                 result = null;
             else if (expression is ArrayDefaultValueExpression ade)

@@ -1,7 +1,7 @@
 /*
  * Produces starter source text for a new function or function block whose default name does not
- * clash with existing units. Numeric suffixes that follow the pattern word anywhere in an existing
- * name, ignoring case, are collected, de-duplicated and sorted. The lowest free number then
+ * clash with existing units. Positive numeric suffixes that follow the pattern word anywhere in an
+ * existing name, ignoring case, are collected, de-duplicated and sorted. The lowest free number then
  * replaces the "1" suffix in the resource template.
  */
 using System;
@@ -31,6 +31,7 @@ public sealed class GenerateUniqueUnitNameService : IGenerateCodeElementSourceSe
             .Where(m => m.Success)
             .Select(m => m.Groups[1])
             .Select(g => int.Parse(g.Value))
+            .Where(n => n > 0)
             .Distinct()
             .OrderBy(n => n)
             .ToArray();

@@ -31,7 +31,9 @@ public record PCodeNetwork
         _sourceFile = sourceFile;
         _firstProgramBodyCodeIndex = 0;
 
-        _codeIndexToSourceLine = new Lazy<Dictionary<int, int>>();
+        // Ready bytes carry no source lines, so every byte maps to -1, the line of operations
+        // that have no source.
+        _codeIndexToSourceLine = new Lazy<Dictionary<int, int>>(() => new Dictionary<int, int> { [0] = -1 });
     }
 
     internal PCodeNetwork(

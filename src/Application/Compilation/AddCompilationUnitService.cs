@@ -126,8 +126,8 @@ public class AddCompilationUnitService : IAddCompilationUnitService
             var source = functionSources.SingleOrDefault(source => 
                 source.FileId.Equals(functionUnit.SourceFileId, StringComparison.OrdinalIgnoreCase)) 
                     ?? throw new InvalidOperationException();
-            _sourceDocumentRepo.Store(source);
             StoreUnit(functionUnit);
+            _sourceDocumentRepo.Store(source);
             events.Add(new FunctionAdded(functionUnit.SourceFileId));
         }
 
@@ -136,8 +136,8 @@ public class AddCompilationUnitService : IAddCompilationUnitService
             var source = functionBlockSources.SingleOrDefault(source => 
                 source.FileId.Equals(functionBlockUnit.SourceFileId, StringComparison.OrdinalIgnoreCase)) 
                     ?? throw new InvalidOperationException();
-            _sourceDocumentRepo.Store(source);
             StoreUnit(functionBlockUnit);
+            _sourceDocumentRepo.Store(source);
             events.Add(new FunctionBlockAdded(functionBlockUnit.SourceFileId));
         }
 

@@ -59,9 +59,8 @@ namespace Jalmenex.STLanguage.Domain.Analyzers
                             Resources.ProgramError_FbNotSupportedInFunctions, environment.SourceFileId);
                         break;
                     case FunctionBlockStatement fb:
-                        // The type is compared case-sensitively here, unlike the template lookup
-                        // above.
-                        if (string.Equals(fb.Name, d.TypeStatement.Type, StringComparison.Ordinal))
+                        // The type is compared ignoring case, like the template lookup above.
+                        if (string.Equals(fb.Name, d.TypeStatement.Type, StringComparison.OrdinalIgnoreCase))
                         {
                             var error = string.Format(Resources.ProgramError_FbInstanceRecursion, fb.Name);
                             yield return new ProgramError(d, error, environment.SourceFileId);
@@ -154,8 +153,7 @@ namespace Jalmenex.STLanguage.Domain.Analyzers
 
             if (type == StType.Undefined)
             {
-                // The message is formatted with Undefined, not with the written type name.
-                var error = string.Format(Resources.ProgramError_UnknownType, type);
+                var error = string.Format(Resources.ProgramError_UnknownType, ad.TypeStatement.Type);
                 yield return new ProgramError(ad, error, environment.SourceFileId);
             }
 

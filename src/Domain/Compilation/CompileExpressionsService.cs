@@ -67,7 +67,7 @@ namespace Jalmenex.STLanguage.Domain.Compilation
                     CompilePowerOfExpression(e, environment, programNetwork, networkOperations, targetType);
                     return;
                 case NegationExpression e:
-                    CompileNegationExpression(e, environment, programNetwork, networkOperations);
+                    CompileNegationExpression(e, environment, programNetwork, networkOperations, targetType);
                     return;
                 case AndExpression e:
                     CompileAndExpression(e, environment, programNetwork, networkOperations);
@@ -252,16 +252,17 @@ namespace Jalmenex.STLanguage.Domain.Compilation
             return networkOperations;
         }
 
-        private NetworkOperationsCollection CompileNegationExpression(NegationExpression ne, ProgramEnvironment env, ProgramNetwork programNetwork, NetworkOperationsCollection networkOperations)
+        private NetworkOperationsCollection CompileNegationExpression(NegationExpression ne, ProgramEnvironment env, ProgramNetwork programNetwork, NetworkOperationsCollection networkOperations, StType targetType)
         {
-            // The operand is compiled with a Real target so integer literals are emitted as float
-            // bits; negation always multiplies by float -1.0 and so always yields a float result,
-            // whatever the caller's target type.
-            Compile(ne.Expression, env, programNetwork, networkOperations, StType.Real);
+            // An integer target multiplies the operand by the integer -1; any other target compiles
+            // the operand with a Real target, so integer literals are emitted as float bits, and
+            // multiplies by float -1.0.
+            bool isInteger = IsIntegerTargetType(targetType);
+            Compile(ne.Expression, env, programNetwork, networkOperations, isInteger ? targetType : StType.Real);
             
-            uint value = LiteralToArgumentConverter.From(-1.0f);
+            uint value = isInteger ? uint.MaxValue : LiteralToArgumentConverter.From(-1.0f);
             networkOperations.Add(new PostfixOperation(OpCode.StackLoad, value, 1, ne.Line));
-            networkOperations.Add(new SimpleOperation(OpCode.FMul, -1, ne.Line));
+            networkOperations.Add(new SimpleOperation(isInteger ? OpCode.Mul : OpCode.FMul, -1, ne.Line));
             return networkOperations;
         }
 

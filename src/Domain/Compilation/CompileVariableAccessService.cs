@@ -161,10 +161,10 @@ namespace Jalmenex.STLanguage.Domain.Compilation
             LoadFbInstanceId(variableAsFbInstance, node, networkOperations);
 
             // The instance id and the index are both consumed and one element is pushed, so the
-            // net change is zero.
+            // net change is minus one.
             networkOperations.Add(new AttributedOperation(OpCode.RLoadIEx,
                                 VariableAttribute.FromType(fbVariable.Type, VariableParameterTypes.Untyped),
-                                (ushort)fbVariable.Index, 0, node.Line));
+                                (ushort)fbVariable.Index, -1, node.Line));
         }
 
         private static void LoadFbInstanceId(VariableAsFunctionBlockInstance variableAsFbInstance, 

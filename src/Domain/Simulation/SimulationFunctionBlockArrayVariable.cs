@@ -60,8 +60,8 @@ public class SimulationFunctionBlockArrayVariable : BaseSimulationFunctionBlockV
         _elementTypeSize = elementTypeSize;
         _arraySize = value.Length / elementTypeSize;
         _isFixed = new bool[_arraySize];
-        // When built from bytes, the defaults start as null entries, one per element.
-        _defaultValues = new object[_arraySize];
+        // When built from bytes, the defaults are the initial values, one per element.
+        _defaultValues = ConvertToDisplayValue(value);
         _displayedValues = ConvertToDisplayValue(value);
     }
     
@@ -148,14 +148,13 @@ public class SimulationFunctionBlockArrayVariable : BaseSimulationFunctionBlockV
         List<byte> bytes = new List<byte>();
         for (int index = 0; index < iterations; index++)
         {
-            byte[] valueBytes = BitConverter.GetBytes(environment.Stack.PopValue(environment));
-            // A pinned slot keeps its previous bytes, but its stack word is still popped so the
-            // stack stays balanced.
-            bytes.AddRange(_isFixed[index] ? _values.Skip(index * _elementTypeSize).Take(_elementTypeSize) : valueBytes);
+            bytes.AddRange(BitConverter.GetBytes(environment.Stack.PopValue(environment)));
         }
 
-        // Assigning through the setter also rebuilds the displayed values.
-        Values = bytes.ToArray();
+        // A pinned element keeps its previous bytes, but its stack words are still popped so the
+        // stack stays balanced; the padding of the last word is dropped. Assigning through the
+        // setter also rebuilds the displayed values.
+        Values = bytes.Take(byteCount).Select((item, index) => _isFixed[index / _elementTypeSize] ? _values[index] : item).ToArray();
     }
 
     public override byte[] GetValue()
@@ -165,12 +164,12 @@ public class SimulationFunctionBlockArrayVariable : BaseSimulationFunctionBlockV
     }
 
     /// <summary>
-    /// Makes the defaults array itself the displayed array and rebuilds the byte buffer from it;
-    /// pin flags are left unchanged.
+    /// Makes a copy of the defaults the displayed array and rebuilds the byte buffer from it, so
+    /// later edits leave the defaults unchanged; pin flags are left unchanged.
     /// </summary>
     public override void ResetValueToDefault()
     {
-        DisplayedValues = _defaultValues;
+        DisplayedValues = (object[])_defaultValues.Clone();
     }
 
     public override void UnfixValue()

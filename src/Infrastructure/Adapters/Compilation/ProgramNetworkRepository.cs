@@ -16,8 +16,7 @@ public sealed class ProgramNetworkRepository : IProgramNetworkRepository
     
     public ProgramNetwork? GetByStatementName(string name)
     {
-        // The key is lower-cased here but Store uses the unit name as given, so a lookup only
-        // finds units stored under a lower-case name.
+        // Keys are lower-cased here and in Store, so the lookup does not depend on letter case.
         return _programNetworks.TryGetValue(name.ToLowerInvariant(), out var item) ? item.Network : null;
     }
 
@@ -32,7 +31,7 @@ public sealed class ProgramNetworkRepository : IProgramNetworkRepository
 
     public void Store(BusyProgramNetwork unit)
     {
-        _programNetworks[unit.UnitName] = unit;
+        _programNetworks[unit.UnitName.ToLowerInvariant()] = unit;
     }
 
     public void StoreNetworkToCall(ProgramNetwork networkToCall, ProgramNetwork parent)
