@@ -1,4 +1,3 @@
-using Jalmenex.STLanguage.Application.Simulation;
 using Jalmenex.STLanguage.Domain.BoundaryObjects;
 using Jalmenex.STLanguage.Domain.Compilation;
 using Jalmenex.STLanguage.Domain.Compilation.Operations;
@@ -51,7 +50,7 @@ namespace Jalmenex.STLanguage.Domain.Simulation
 			var networkPointer = data.Environment.GetNetworkNumberBySourceFileId(sourceFileId);
 			// The output size must be known before the run, because it sets how many cells are
 			// popped once the network completes.
-			var bytesSize = GetStackCellsForOutput(data.Environment.GetFunctionTypeByNetworkNumber(networkPointer));
+			var outputCellsCount = GetStackCellsForOutput(data.Environment.GetFunctionTypeByNetworkNumber(networkPointer));
 			data.Environment.NetworkPointer = networkPointer;
 			data.Environment.NetworksStack.Push(networkPointer);
 			data.Environment.ProgramCounter = data.Environment.GetFirstProgramBodyIndex();
@@ -60,16 +59,16 @@ namespace Jalmenex.STLanguage.Domain.Simulation
 			data.Environment.Stack.Push(new SimulationStackCallAdress(MainCallAddress));
 			data.Environment.InitializeFunctionVariables(networkPointer);
 			RunSingleNetwork(data);
-			var result = new uint[bytesSize];
+			var result = new uint[outputCellsCount];
 			// The stack top is the first output cell, as with every array on the stack, so the
 			// first pop goes into result[0].
-			for (var i = 0; i < bytesSize; i++)
+			for (var i = 0; i < outputCellsCount; i++)
 			{
 				result[i] = data.Environment.Stack.PopValue(data.Environment);
 			}
 
-			var resultBytes = new byte[bytesSize * sizeof(uint)];
-			for (var i = 0; i < bytesSize; i++)
+			var resultBytes = new byte[outputCellsCount * sizeof(uint)];
+			for (var i = 0; i < outputCellsCount; i++)
 			{
 				// Each value is written in the byte order BitConverter uses on the machine.
 				Buffer.BlockCopy(BitConverter.GetBytes(result[i]), 0, resultBytes, i * sizeof(uint), sizeof(uint));
@@ -130,11 +129,11 @@ namespace Jalmenex.STLanguage.Domain.Simulation
 				return SimulationResult.InProgress;
 			}
 
-			var operationCodeWithMask = (OpCode)(code >= OperationWithoutMaskMinCode
+			var operationCode = (OpCode)(code >= OperationWithoutMaskMinCode
 				? code
 				: code & OperationMask);
 			SimulationResult simulationResult;
-			switch (operationCodeWithMask)
+			switch (operationCode)
 			{
 				case OpCode.Call:
 					simulationResult = CallFunctionInvocation(data);
@@ -338,7 +337,7 @@ namespace Jalmenex.STLanguage.Domain.Simulation
 					simulationResult = RSaveIEx(data);
 					break;
 				default:
-					throw new SimulationException(Resources.SimulationError_InvalidPCode.Format(operationCodeWithMask));
+					throw new SimulationException(Resources.SimulationError_InvalidPCode.Format(operationCode));
 			}
 
 			return simulationResult;
@@ -411,6 +410,7 @@ namespace Jalmenex.STLanguage.Domain.Simulation
 									Return address
 									Output values
 				stack destination->	Return address
+									Variables
 									Output values
 				 */
 				var variablesStack = new Stack<SimulationStackCell>(variablesNumber);
@@ -447,8 +447,8 @@ namespace Jalmenex.STLanguage.Domain.Simulation
 			}
 
 			/*
-			 * originStack stack top ->		Output value (might be array)
-											Return Address
+			 * originStack stack top ->		Return Address
+											Output value (might be array)
 											Argument value 0
 											...
 											Argument value descriptor length
@@ -659,13 +659,13 @@ namespace Jalmenex.STLanguage.Domain.Simulation
 		}
 
 		/// <summary>
-		/// The array attribute is at PC-6 and the base index at PC-4. The element index is popped,
+		/// The array attribute is at PC-6 and the base index at PC-2. The element index is popped,
 		/// which shifts every cell by one, so the target is base + item - 1.
 		/// </summary>
 		private static SimulationResult RsGet(SimulationData data)
 		{
 			var arrayVariableAttribute = data.Environment.GetCode32(-StackLoadInstructionSize);
-			var index = data.Environment.GetCode(-InstructionSize);
+			var arrayBaseCellIndex = data.Environment.GetCode(-InstructionSize);
 			var arraySize = VariableAttribute.GetArraySize(arrayVariableAttribute);
 			/*
 			• Сетевые переменные по соглашению хранятся в стеке с индексом 0, выше по стеку следуют параметры,
@@ -682,14 +682,14 @@ namespace Jalmenex.STLanguage.Domain.Simulation
 			// A combined index of 0 would address the cell just popped, so it is rejected together
 			// with any item index at or beyond the array size. The item index is unsigned, so a
 			// negative value shows up as a very large one and fails the size check.
-			if (index + itemIndex == 0 || itemIndex >= arraySize)
+			if (arrayBaseCellIndex + itemIndex == 0 || itemIndex >= arraySize)
 			{
 				throw new SimulationException(
 					Resources.SimulationError_ArrayIndexOutOfRange.Format(data.Environment.GetCurrentUnitName()));
 			}
 
-			var index1 = Convert.ToInt32(index + itemIndex - 1);
-			var stackCell = data.Environment.Stack.GetElementByIndex(index1);
+			var stackCellIndex = Convert.ToInt32(arrayBaseCellIndex + itemIndex - 1);
+			var stackCell = data.Environment.Stack.GetElementByIndex(stackCellIndex);
 			var stackCellValue = data.Environment.Stack.GetStackCellValue(stackCell, data.Environment);
 			data.Environment.Stack.Push(new SimulationStackConstant(stackCellValue));
 			data.Environment.ProgramCounter += InstructionSize;
@@ -706,16 +706,16 @@ namespace Jalmenex.STLanguage.Domain.Simulation
 			var itemIndex = data.Environment.Stack.PopValue(data.Environment);
 			var arrayVariableAttribute = data.Environment.GetCode32(-StackLoadInstructionSize);
 			var arraySize = VariableAttribute.GetArraySize(arrayVariableAttribute);
-			var index1 = data.Environment.GetCode(-InstructionSize) - InstructionSize;
+			var arrayBaseCellIndex = data.Environment.GetCode(-InstructionSize) - InstructionSize;
 			// The sum is widened to long so that a base below 2 with a small item index gives a
 			// negative sum and is rejected, rather than wrapping.
-			if (index1 + (long) itemIndex < 0 || itemIndex >= arraySize)
+			if (arrayBaseCellIndex + (long) itemIndex < 0 || itemIndex >= arraySize)
 			{
 				throw new SimulationException(
 					Resources.SimulationError_ArrayIndexOutOfRange.Format(data.Environment.GetCurrentUnitName()));
 			}
 
-			var stackCell = data.Environment.Stack.GetElementByIndex(Convert.ToInt32(index1 + itemIndex));
+			var stackCell = data.Environment.Stack.GetElementByIndex(Convert.ToInt32(arrayBaseCellIndex + itemIndex));
 			UpdateStackCellValue(stackCell, data, simulationValue);
 			data.Environment.ProgramCounter += InstructionSize;
 			return SimulationResult.InProgress;
@@ -737,13 +737,13 @@ namespace Jalmenex.STLanguage.Domain.Simulation
 			// values of cells 3 and 4 replace the two top cells.
 			void ReplaceConstantCells()
 			{
-				var tempCellsList =
+				var copiedCells =
 					new Stack<SimulationStackCell>(cellsToCopyCount);
 				for (var i = sourceCellIndex; i < sourceCellIndex + cellsToCopyCount; i++)
 				{
 					var cell = data.Environment.Stack.GetElementByIndex(i);
 					var value = data.Environment.Stack.GetStackCellValue(cell, data.Environment);
-					tempCellsList.Push(new SimulationStackConstant(value));
+					copiedCells.Push(new SimulationStackConstant(value));
 				}
 
 				//расчитаем новый стек, который содержит все ячейки кроме верхней и пустые ячейки вместо возвращаемых
@@ -754,7 +754,7 @@ namespace Jalmenex.STLanguage.Domain.Simulation
 
 				for (var i = 0; i < cellsToCopyCount; i++)
 				{
-					data.Environment.Stack.Push(tempCellsList.Pop());
+					data.Environment.Stack.Push(copiedCells.Pop());
 				}
 			}
 
@@ -1118,7 +1118,7 @@ namespace Jalmenex.STLanguage.Domain.Simulation
 		private static SimulationResult Not(SimulationData data)
 		{
 			var stackValue = data.Environment.Stack.PopValue(data.Environment);
-			var result = Convert.ToUInt32(~stackValue);
+			var result = ~stackValue;
 			data.Environment.Stack.Push(new SimulationStackConstant(result));
 			data.Environment.ProgramCounter += InstructionSize;
 			return SimulationResult.InProgress;
@@ -1131,8 +1131,8 @@ namespace Jalmenex.STLanguage.Domain.Simulation
 		private static SimulationResult Extract(SimulationData data)
 		{
 			var rightValue = Convert.ToInt32(data.Environment.Stack.PopValue(data.Environment));
-			var leftValue = Convert.ToUInt32(data.Environment.Stack.PopValue(data.Environment));
-			var result = Convert.ToUInt32(1 & leftValue >> rightValue);
+			var leftValue = data.Environment.Stack.PopValue(data.Environment);
+			var result = 1 & leftValue >> rightValue;
 			data.Environment.Stack.Push(new SimulationStackConstant(result));
 			data.Environment.ProgramCounter += InstructionSize;
 			return SimulationResult.InProgress;
@@ -1145,12 +1145,12 @@ namespace Jalmenex.STLanguage.Domain.Simulation
 		/// </summary>
 		private static SimulationResult PutBit(SimulationData data)
 		{
-			var dstBitNumber = Convert.ToInt32(data.Environment.Stack.PopValue(data.Environment) & 1);
+			var bitValue = Convert.ToInt32(data.Environment.Stack.PopValue(data.Environment) & 1);
 			var bitNumber = Convert.ToInt32(data.Environment.Stack.PopValue(data.Environment) & 31);
-			var value = Convert.ToUInt32(data.Environment.Stack.PopValue(data.Environment));
-			var result = dstBitNumber == 0
+			var value = data.Environment.Stack.PopValue(data.Environment);
+			var result = bitValue == 0
 				? Convert.ToUInt32(value & ~(1 << bitNumber))
-				: BitConverter.ToUInt32(BitConverter.GetBytes(value | (1U << bitNumber)), 0);
+				: value | (1U << bitNumber);
 			data.Environment.Stack.Push(new SimulationStackConstant(result));
 			data.Environment.ProgramCounter += InstructionSize;
 			return SimulationResult.InProgress;
@@ -1162,9 +1162,9 @@ namespace Jalmenex.STLanguage.Domain.Simulation
 		/// </summary>
 		private static SimulationResult Decode32(SimulationData data)
 		{
-			var stackValue = Convert.ToUInt32(data.Environment.Stack.PopValue(data.Environment));
-			var num = stackValue <= int.MaxValue ? (int) stackValue : (int) ((long) stackValue - int.MaxValue - 1L);
-			var result = Convert.ToUInt32(1U << num);
+			var stackValue = data.Environment.Stack.PopValue(data.Environment);
+			var shiftCount = stackValue <= int.MaxValue ? (int) stackValue : (int) ((long) stackValue - int.MaxValue - 1L);
+			var result = 1U << shiftCount;
 			data.Environment.Stack.Push(new SimulationStackConstant(result));
 			data.Environment.ProgramCounter += InstructionSize;
 			return SimulationResult.InProgress;
@@ -1176,15 +1176,15 @@ namespace Jalmenex.STLanguage.Domain.Simulation
 		/// </summary>
 		private static SimulationResult Code32(SimulationData data)
 		{
-			var num1 = Convert.ToUInt32(data.Environment.Stack.PopValue(data.Environment));
-			var num2 = 0U;
+			var remainingValue = data.Environment.Stack.PopValue(data.Environment);
+			var bitCount = 0U;
 			do
 			{
-				++num2;
-				num1 >>= 1;
-			} while (num1 > 0U);
+				++bitCount;
+				remainingValue >>= 1;
+			} while (remainingValue > 0U);
 
-			var result = num2 - 1U;
+			var result = bitCount - 1U;
 			data.Environment.Stack.Push(new SimulationStackConstant(result));
 			data.Environment.ProgramCounter += InstructionSize;
 			return SimulationResult.InProgress;
@@ -1304,9 +1304,9 @@ namespace Jalmenex.STLanguage.Domain.Simulation
 		private static SimulationResult LoadIEx(SimulationData data)
 		{
 			var variableId = data.Environment.GetCode(-InstructionSize);
-			var localFbInstanceId = (int) data.Environment.Stack.PopValue(data.Environment);
+			var fbInstanceId = (int) data.Environment.Stack.PopValue(data.Environment);
 			var variableIdentificator =
-				new FbVariableIdentificator(variableId, localFbInstanceId);
+				new FbVariableIdentificator(variableId, fbInstanceId);
 			var fbVariable =
 				data.Environment.GetFbVariableByIdentifier(variableIdentificator);
 			fbVariable.PushValueToStack(data.Environment.Stack);
@@ -1317,9 +1317,9 @@ namespace Jalmenex.STLanguage.Domain.Simulation
 		private static SimulationResult SaveIEx(SimulationData data)
 		{
 			var variableId = data.Environment.GetCode(-InstructionSize);
-			var localFbInstanceId = (int) data.Environment.Stack.PopValue(data.Environment);
+			var fbInstanceId = (int) data.Environment.Stack.PopValue(data.Environment);
 			var variableIdentificator =
-				new FbVariableIdentificator(variableId, localFbInstanceId);
+				new FbVariableIdentificator(variableId, fbInstanceId);
 			var fbVariable =
 				data.Environment.GetFbVariableByIdentifier(variableIdentificator);
 			fbVariable.UpdateValueFromStack(data.Environment);
@@ -1376,9 +1376,9 @@ namespace Jalmenex.STLanguage.Domain.Simulation
 		private static SimulationResult RLoadIEx(SimulationData data)
 		{
 			var variableId = data.Environment.GetCode(-InstructionSize);
-			var localFbInstanceId = (int) data.Environment.Stack.PopValue(data.Environment);
+			var fbInstanceId = (int) data.Environment.Stack.PopValue(data.Environment);
 			var variableIdentificator =
-				new FbVariableIdentificator(variableId, localFbInstanceId);
+				new FbVariableIdentificator(variableId, fbInstanceId);
 			var arrayVariable =
 				data.Environment.GetFbVariableByIdentifier(variableIdentificator) as
 					SimulationFunctionBlockArrayVariable;
@@ -1396,9 +1396,9 @@ namespace Jalmenex.STLanguage.Domain.Simulation
 		private static SimulationResult RSaveIEx(SimulationData data)
 		{
 			var variableId = data.Environment.GetCode(-InstructionSize);
-			var localFbInstanceId = (int) data.Environment.Stack.PopValue(data.Environment);
+			var fbInstanceId = (int) data.Environment.Stack.PopValue(data.Environment);
 			var variableIdentificator =
-				new FbVariableIdentificator(variableId, localFbInstanceId);
+				new FbVariableIdentificator(variableId, fbInstanceId);
 			var arrayVariable =
 				data.Environment.GetFbVariableByIdentifier(variableIdentificator) as
 					SimulationFunctionBlockArrayVariable;

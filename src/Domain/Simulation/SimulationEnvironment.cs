@@ -140,7 +140,7 @@ public sealed class SimulationEnvironment : Entity<string>
 
     /// <summary>
     /// The offset is added to ProgramCounter in long arithmetic and the sum is cast to uint, so
-    /// offset 2 at counter 10 reads word 12 of the current network.
+    /// offset 2 at counter 10 reads the 16-bit code at byte 12 of the current network.
     /// </summary>
     public ushort GetCode(int programCounterOffset)
     {
@@ -274,7 +274,7 @@ public sealed class SimulationEnvironment : Entity<string>
             throw new SimulationException(Resources.SimulationError_NetworkHasNotBeenCompiled.Format(networkNumber));
         }
 
-        IFunction functionValue = function.Function;
+        IFunction functionDeclaration = function.Function;
         
         void AddVariableFromStack(string variableName, StType type)
         {
@@ -283,7 +283,7 @@ public sealed class SimulationEnvironment : Entity<string>
             // already registered.
             uint value = ((SimulationStackConstant)Stack.Pop()).Value;
 
-            SimulationFunctionVariable simulationVariable = new SimulationFunctionVariable(new VariableName(variableName, functionValue.Name), value, type, false);
+            SimulationFunctionVariable simulationVariable = new SimulationFunctionVariable(new VariableName(variableName, functionDeclaration.Name), value, type, false);
             _variables.Add(simulationVariable.FullName, simulationVariable);
         }
         
@@ -298,11 +298,11 @@ public sealed class SimulationEnvironment : Entity<string>
             {
                 arrayValues[i] = ((SimulationStackConstant)Stack.Pop()).Value;
             }
-            SimulationFunctionArrayVariable simulationVariable = new SimulationFunctionArrayVariable(new VariableName(variableName, functionValue.Name), arrayType, arrayValues);
+            SimulationFunctionArrayVariable simulationVariable = new SimulationFunctionArrayVariable(new VariableName(variableName, functionDeclaration.Name), arrayType, arrayValues);
             _variables.Add(simulationVariable.FullName, simulationVariable);
         }
 
-        string functionName = functionValue.GetNameWithoutNamespace();
+        string functionName = functionDeclaration.GetNameWithoutNamespace();
         foreach (StackLocatedVariable stackVariable in function.Variables.OrderBy(item => item.StackPosition))
         {
             // Each stack variable is matched case-insensitively: first to the function's own
@@ -310,18 +310,18 @@ public sealed class SimulationEnvironment : Entity<string>
             // throws InvalidOperationException.
             if (CheckIfVariableNameEqualsToGivenName(stackVariable.Name, functionName))
             {
-                if (functionValue.Type is ArrayType arrayType)
+                if (functionDeclaration.Type is ArrayType arrayType)
                 {
                     AddArrayVariableFromStack(functionName, arrayType);
                 }
                 else
                 {
-                    AddVariableFromStack(functionName, functionValue.Type);
+                    AddVariableFromStack(functionName, functionDeclaration.Type);
                 }
                 continue;
             }
             
-            if (functionValue.Arguments.FirstOrDefault(item => stackVariable.Name.Equals(item.Name, StringComparison.InvariantCultureIgnoreCase)) is { } argument)
+            if (functionDeclaration.Arguments.FirstOrDefault(item => stackVariable.Name.Equals(item.Name, StringComparison.InvariantCultureIgnoreCase)) is { } argument)
             {
                 if (argument.Type is ArrayType arrayType)
                 {
@@ -334,7 +334,7 @@ public sealed class SimulationEnvironment : Entity<string>
                 continue;
             }
             
-            LocalVariable localVariable = functionValue.Locals.FirstOrDefault(item => stackVariable.Name.Equals(item.Name, StringComparison.InvariantCultureIgnoreCase))
+            LocalVariable localVariable = functionDeclaration.Locals.FirstOrDefault(item => stackVariable.Name.Equals(item.Name, StringComparison.InvariantCultureIgnoreCase))
                 ?? throw new InvalidOperationException();
             if (localVariable.Type is ArrayType localArrayType)
             {

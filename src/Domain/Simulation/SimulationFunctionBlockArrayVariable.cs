@@ -77,13 +77,13 @@ public class SimulationFunctionBlockArrayVariable : BaseSimulationFunctionBlockV
         
         // The same array serves as the defaults, and the displayed values are a separate copy, so
         // later edits to the displayed entries leave the defaults unchanged.
-        object[] selectedValues = ConvertValuesToSameType(values);
-        _defaultValues = selectedValues;
+        object[] convertedValues = ConvertValuesToSameType(values);
+        _defaultValues = convertedValues;
 
         _displayedValues = new object[_defaultValues.Length];
         Array.Copy(_defaultValues, _displayedValues, _defaultValues.Length);
 
-        _values = selectedValues.SelectMany(ToSimulationValue).ToArray();
+        _values = convertedValues.SelectMany(ToSimulationValue).ToArray();
     }
     
     private object[] ConvertValuesToSameType(object[] values)
@@ -115,16 +115,16 @@ public class SimulationFunctionBlockArrayVariable : BaseSimulationFunctionBlockV
     /// Each element slice is zero-padded to a multiple of 4 bytes before conversion, e.g. a 2-byte
     /// element 01 00 becomes 01 00 00 00.
     /// </summary>
-    private object[] ConvertToDisplayValue(IReadOnlyCollection<byte> value)
+    private object[] ConvertToDisplayValue(IReadOnlyCollection<byte> bytes)
     {
-        List<object> values = new List<object>();
-        for (int index = 0; index < value.Count; index += _elementTypeSize)
+        List<object> displayValues = new List<object>();
+        for (int index = 0; index < bytes.Count; index += _elementTypeSize)
         {
-            byte[] eightBytes = ComplementBytesToSize(value.Skip(index).Take(_elementTypeSize), 4).ToArray();
-            values.Add(FromSimulationValue(eightBytes));
+            byte[] elementBytes = ComplementBytesToSize(bytes.Skip(index).Take(_elementTypeSize), 4).ToArray();
+            displayValues.Add(FromSimulationValue(elementBytes));
         }
 
-        return values.ToArray();
+        return displayValues.ToArray();
     }
 
     public override void PushValueToStack(SimulatorStack stack)
@@ -144,9 +144,9 @@ public class SimulationFunctionBlockArrayVariable : BaseSimulationFunctionBlockV
         int byteCount = Values.Length;
         // Rounds the word count up, so 6 bytes need 2 pops; word 0 is popped first, matching the
         // order of PushValueToStack.
-        int iterations = byteCount % 4 == 0 ? byteCount / 4 : byteCount / 4 + 1;
+        int wordCount = byteCount % 4 == 0 ? byteCount / 4 : byteCount / 4 + 1;
         List<byte> bytes = new List<byte>();
-        for (int index = 0; index < iterations; index++)
+        for (int index = 0; index < wordCount; index++)
         {
             bytes.AddRange(BitConverter.GetBytes(environment.Stack.PopValue(environment)));
         }
@@ -210,10 +210,10 @@ public class SimulationFunctionBlockArrayVariable : BaseSimulationFunctionBlockV
             return;
         }
 
-        long byteIndex = (uint)(elementIndex * _elementTypeSize);
+        int byteIndex = elementIndex * _elementTypeSize;
         // Copies the first element-size bytes of the popped word into the buffer in place, so the
         // Values setter does not run and the displayed entry is set separately.
-        Buffer.BlockCopy(value, 0, Values, (int)byteIndex, _elementTypeSize);
+        Buffer.BlockCopy(value, 0, Values, byteIndex, _elementTypeSize);
         _displayedValues[elementIndex] = FromSimulationValue(value);
     }
 
@@ -241,8 +241,8 @@ public class SimulationFunctionBlockArrayVariable : BaseSimulationFunctionBlockV
 
         _displayedValues[elementIndex] = value;
         
-        long byteIndex = (uint)(elementIndex * _elementTypeSize);
-        Buffer.BlockCopy(ToSimulationValue(value), 0, Values, (int)byteIndex, _elementTypeSize);
+        int byteIndex = elementIndex * _elementTypeSize;
+        Buffer.BlockCopy(ToSimulationValue(value), 0, Values, byteIndex, _elementTypeSize);
     }
 
     public object GetDisplayedValueByIndex(int elementIndex)

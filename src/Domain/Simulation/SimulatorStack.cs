@@ -41,8 +41,7 @@ namespace Jalmenex.STLanguage.Domain.Simulation
 
             // Resolution happens after the pop, so the cell is consumed even if resolving its
             // variable then throws.
-            var value = GetCellValue(this._stack.Pop(), environment);
-            return value;
+            return GetCellValue(this._stack.Pop(), environment);
         }
 
         public uint GetStackCellValue(SimulationStackCell cell, SimulationEnvironment environment)
