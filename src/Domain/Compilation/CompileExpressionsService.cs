@@ -348,7 +348,7 @@ namespace Jalmenex.STLanguage.Domain.Compilation
         }
 
         /// <summary>
-        /// Time values use the integer instructions; every other target type, including Bool and
+        /// Int and Time values use the integer instructions; every other target type, including Bool and
         /// unknown types, selects the float instruction.
         /// </summary>
         private static bool IsIntegerTargetType(StType targetType) => StType.Int.AreEquivalent(targetType) || StType.Time.AreEquivalent(targetType);

@@ -18,26 +18,26 @@ namespace Jalmenex.STLanguage.Domain.Compilation
         /// </summary>
         const int FunctionCallLabelStackCell = 1;
 
-        private readonly ProgramEnvironment _moduEnvironment;
+        private readonly ProgramEnvironment _moduleEnvironment;
         private readonly INetworkLocatedFunctionRepository _networkLocatedFunctionRepo;
         private readonly CompileStatementService _compileStatement;
         private readonly CalculateStackSizeService _calculateStack;
         private readonly AllocateVariablesToStackService _allocateVariablesToStack;
 
         internal CompileRootStatementToNetworkService(
-            ProgramEnvironment moduEnvironment,
+            ProgramEnvironment moduleEnvironment,
             IProgramNetworkRepository programNetworkRepo,
             INetworkLocatedFunctionRepository networkLocatedFunctionRepo,
             INetworkLocatedFunctionBlockRepository networkLocatedFunctionBlockRepo,
             IVariableArrayRangeRepository variableArrayRangeRepo,
             IStackLocatedVariableRepository stackLocatedVariableRepo)
         {
-            _moduEnvironment = moduEnvironment;
+            _moduleEnvironment = moduleEnvironment;
             _networkLocatedFunctionRepo = networkLocatedFunctionRepo;
             _calculateStack = new CalculateStackSizeService();
 
             var compileExpressions = new CompileExpressionsService(
-                moduEnvironment, programNetworkRepo,
+                moduleEnvironment, programNetworkRepo,
                 variableArrayRangeRepo, stackLocatedVariableRepo);
 
             _compileStatement = new CompileStatementService(compileExpressions, networkLocatedFunctionRepo,
@@ -58,7 +58,7 @@ namespace Jalmenex.STLanguage.Domain.Compilation
 
             // A name with a network but no declaration in the environment is reported to the user
             // as a compilation error.
-            var function = _moduEnvironment.GetFunction(functionStatement.Name)
+            var function = _moduleEnvironment.GetFunction(functionStatement.Name)
                  ?? throw new CompilationException(Resources.ProgramError_FunctionIsNotDeclared.Format(functionStatement.Name));
 
             // The function must be allocated to its network and stored before its statements
@@ -85,7 +85,7 @@ namespace Jalmenex.STLanguage.Domain.Compilation
         {
             var network = programNetworkRepo.GetByStatementName(statement.Name) ?? throw new InvalidOperationException();
 
-            var funcBlockTemplate = _moduEnvironment.GetFunctionBlockTemplate(statement.Name)
+            var funcBlockTemplate = _moduleEnvironment.GetFunctionBlockTemplate(statement.Name)
                 ?? throw new CompilationException(Resources.ProgramError_FunctionBlockIsNotDeclared.Format(statement.Name));
 
             int maxStackDelta = _calculateStack.CalculateByFunctionBlock(funcBlockTemplate) + FunctionCallLabelStackCell;

@@ -13,7 +13,7 @@ namespace Jalmenex.STLanguage.Domain.Compilation
 {
     public sealed class CompileStatementService
     {
-        private readonly CompileExpressionsService _compileExpressionTree;
+        private readonly CompileExpressionsService _compileExpressions;
         private readonly INetworkLocatedFunctionRepository _networkLocatedFunctionRepo;
         private readonly INetworkLocatedFunctionBlockRepository _networkLocatedFunctionBlockRepo;
         private readonly NormalizeArrayStartIndex _normalizeArrayStartIndex;
@@ -23,14 +23,14 @@ namespace Jalmenex.STLanguage.Domain.Compilation
         private readonly IProgramNetworkRepository _programNetworkRepo;
 
         internal CompileStatementService(
-            CompileExpressionsService compileExpressionTree,
+            CompileExpressionsService compileExpressions,
             INetworkLocatedFunctionRepository networkLocatedFunctionRepo,
             IVariableArrayRangeRepository variableArrayRangeRepo,
             IStackLocatedVariableRepository stackLocatedVariableRepo,
             INetworkLocatedFunctionBlockRepository networkLocatedFunctionBlockRepo, 
             IProgramNetworkRepository programNetworkRepo)
         {
-            _compileExpressionTree = compileExpressionTree;
+            _compileExpressions = compileExpressions;
             _networkLocatedFunctionRepo = networkLocatedFunctionRepo;
             _networkLocatedFunctionBlockRepo = networkLocatedFunctionBlockRepo;
             _programNetworkRepo = programNetworkRepo;
@@ -42,13 +42,12 @@ namespace Jalmenex.STLanguage.Domain.Compilation
 
         public ProgramOperations CompileFunction(FunctionStatement statement, ProgramEnvironment environment, NetworkOperationsCollection networkOperations, ProgramNetwork programNetwork)
         {
-            var f = _networkLocatedFunctionRepo.GetByProgramNetwork(programNetwork)?.Function;
-            if (f == null)
+            var func = _networkLocatedFunctionRepo.GetByProgramNetwork(programNetwork)?.Function;
+            if (func == null)
             {
                 throw new InvalidOperationException();
             }
 
-            var func = f;
             ushort stackSize = (ushort)_calculateStack.CalculateByFunction(func);
             ushort stackSizeOfReturn = (ushort) _calculateStack.CalculateByType(func.Type);
             ushort stackDelta = (ushort) (stackSize - stackSizeOfReturn);
@@ -60,13 +59,13 @@ namespace Jalmenex.STLanguage.Domain.Compilation
                 InitializeLocalVariable(local, networkOperations);
             }
 
-            var idx = networkOperations.Operations.Count;
+            var firstBodyOperationIndex = networkOperations.Operations.Count;
             CompileBlocksBody(statement, environment, networkOperations, programNetwork);
             PatchReturnStatements(networkOperations, programNetwork);
             networkOperations.Add(new PrefixOperation(OpCode.MultiDrop, stackDelta, -(stackSize - stackSizeOfReturn), statement.Line));
             networkOperations.Add(new PrefixOperation(OpCode.Exit, stackSizeOfReturn, 0, statement.Line));
             networkOperations.Add(new SimpleOperation(OpCode.RetFunc, 0, statement.Line));
-            return new ProgramOperations(networkOperations.Operations, idx);
+            return new ProgramOperations(networkOperations.Operations, firstBodyOperationIndex);
         }
 
         public ProgramOperations CompileFunctionBlock(FunctionBlockStatement functionBlock, ProgramEnvironment environment, NetworkOperationsCollection networkOperations, ProgramNetwork programNetwork)
@@ -122,7 +121,7 @@ namespace Jalmenex.STLanguage.Domain.Compilation
             var template = environment.GetFunctionBlockTemplate(variable.Type.Name) ?? throw new CompilationException();
             var vTarget = template.GetAllGlobalVariables().OfType<FunctionBlockTemplateVariable>().SingleOrDefault(item => string.Equals(item.Name, target.Identifier, StringComparison.InvariantCultureIgnoreCase)) ?? throw new CompilationException();
 
-            _compileExpressionTree.Compile(aStm.Expression, environment, programNetwork, networkOperations, vTarget.Type);
+            _compileExpressions.Compile(aStm.Expression, environment, programNetwork, networkOperations, vTarget.Type);
             _compileVariableAssignment.CompileFunctionBlockVariableFromOutside(variable, vTarget, aStm, networkOperations);
 
             return networkOperations;
@@ -134,9 +133,9 @@ namespace Jalmenex.STLanguage.Domain.Compilation
             var template = environment.GetFunctionBlockTemplate(variable.Type.Name) ?? throw new CompilationException();
             var vTarget = template.GetAllGlobalVariables().OfType<FunctionBlockTemplateVariable>().SingleOrDefault(item => string.Equals(item.Name, target.Identifier, StringComparison.InvariantCultureIgnoreCase)) ?? throw new CompilationException();
 
-            _compileExpressionTree.Compile(target.InvocationExpressions.Single(), environment, programNetwork, networkOperations, StType.Int);
+            _compileExpressions.Compile(target.InvocationExpressions.Single(), environment, programNetwork, networkOperations, StType.Int);
             _normalizeArrayStartIndex.Normalize(networkOperations, (ArrayType)vTarget.Type, aStm.Line);
-            _compileExpressionTree.Compile(aStm.Expression, environment, programNetwork, networkOperations, vTarget.Type);
+            _compileExpressions.Compile(aStm.Expression, environment, programNetwork, networkOperations, vTarget.Type);
             _compileVariableAssignment.CompileFunctionBlockArrayVariableElementFromOutside(variable, vTarget, aStm, networkOperations);
 
             return networkOperations;
@@ -169,10 +168,10 @@ namespace Jalmenex.STLanguage.Domain.Compilation
 
         private static void PatchReturnStatements(NetworkOperationsCollection networkOperations, ProgramNetwork programNetwork)
         {
-            var lastOfptr = new FbLabelData((ushort) programNetwork.Number, networkOperations.LastOpOffset);
+            var endOfNetworkLabel = new FbLabelData((ushort) programNetwork.Number, networkOperations.LastOpOffset);
             foreach (var returnOperation in networkOperations.ReturnOperations)
             {
-                returnOperation.Patch(lastOfptr.ToArgument());
+                returnOperation.Patch(endOfNetworkLabel.ToArgument());
             }
         }
 
@@ -182,7 +181,7 @@ namespace Jalmenex.STLanguage.Domain.Compilation
             ProgramNetwork programNetwork)
         {
             var type = environment.GetVariable(aStm.Target.Identifier).Type;
-            _compileExpressionTree.Compile(aStm.Expression, environment, programNetwork, networkOperations, type);
+            _compileExpressions.Compile(aStm.Expression, environment, programNetwork, networkOperations, type);
             return _compileVariableAssignment.CompileBySimpleType(type, aStm, environment, networkOperations, programNetwork);
         }
 
@@ -193,9 +192,9 @@ namespace Jalmenex.STLanguage.Domain.Compilation
             ProgramNetwork programNetwork)
         {
             var type = (ArrayType) environment.GetVariable(aStm.Target.Identifier).Type;
-            _compileExpressionTree.Compile(at.InvocationExpressions.Single(),environment, programNetwork, networkOperations, StType.Int);
+            _compileExpressions.Compile(at.InvocationExpressions.Single(),environment, programNetwork, networkOperations, StType.Int);
             _normalizeArrayStartIndex.Normalize(networkOperations, type, aStm.Line);
-            _compileExpressionTree.Compile(aStm.Expression, environment, programNetwork, networkOperations, type.ElementType);
+            _compileExpressions.Compile(aStm.Expression, environment, programNetwork, networkOperations, type.ElementType);
             return _compileVariableAssignment.CompileByArrayType(type, aStm, environment, networkOperations, programNetwork);
         }
 
@@ -207,21 +206,21 @@ namespace Jalmenex.STLanguage.Domain.Compilation
         {
             var variableToModify = environment.GetVariable(aStm.Target.Identifier) ?? throw new CompilationException();
             _compileVariableAccess.Compile(variableToModify, aStm, networkOperations, programNetwork);
-            _compileExpressionTree.Compile(bt.InvocationExpression, environment, programNetwork, networkOperations, StType.Int);
-            _compileExpressionTree.Compile(aStm.Expression, environment, programNetwork, networkOperations, StType.Bool);
+            _compileExpressions.Compile(bt.InvocationExpression, environment, programNetwork, networkOperations, StType.Int);
+            _compileExpressions.Compile(aStm.Expression, environment, programNetwork, networkOperations, StType.Bool);
             networkOperations.Add(new SimpleOperation(OpCode.PutBit, -2, aStm.Line));
             return _compileVariableAssignment.CompileBySimpleType(StType.Int, aStm, environment, networkOperations, programNetwork);
         }
 
-        private NetworkOperationsCollection CompileWhileLoop(WhileStatement whileStatement, ProgramEnvironment environments, NetworkOperationsCollection networkOperations, ProgramNetwork programNetwork)
+        private NetworkOperationsCollection CompileWhileLoop(WhileStatement whileStatement, ProgramEnvironment environment, NetworkOperationsCollection networkOperations, ProgramNetwork programNetwork)
         {
             networkOperations.OpenCycleScope();
             var currentNetwork = (ushort) programNetwork.Number;
             var loopStart = new FbLabelData(currentNetwork, networkOperations.LastOpOffset);
-            _compileExpressionTree.Compile(whileStatement.Condition, environments, programNetwork, networkOperations, StType.Bool);
+            _compileExpressions.Compile(whileStatement.Condition, environment, programNetwork, networkOperations, StType.Bool);
             var jumpToOutOfWhileOp = new PostfixOperation(OpCode.JumpNot, uint.MaxValue, -1,  whileStatement.Line);
             networkOperations.Add(jumpToOutOfWhileOp);
-            CompileBlocksBody(whileStatement, environments, networkOperations, programNetwork);
+            CompileBlocksBody(whileStatement, environment, networkOperations, programNetwork);
             var jumpToStartOp = new PostfixOperation(OpCode.Goto, loopStart.ToArgument(),0, whileStatement.Line); //goto on whileStatement
             networkOperations.Add(jumpToStartOp);
             var positionAfterWhileLoop = new FbLabelData(currentNetwork, networkOperations.LastOpOffset);
@@ -242,19 +241,19 @@ namespace Jalmenex.STLanguage.Domain.Compilation
             return networkOperations;
         }
 
-        private NetworkOperationsCollection CompileRepeatLoop(RepeatStatement repeatStatement, ProgramEnvironment environments, NetworkOperationsCollection networkOperations, ProgramNetwork programNetwork)
+        private NetworkOperationsCollection CompileRepeatLoop(RepeatStatement repeatStatement, ProgramEnvironment environment, NetworkOperationsCollection networkOperations, ProgramNetwork programNetwork)
         {
             networkOperations.OpenCycleScope();
             var currentNetwork = (ushort)programNetwork.Number;
             var loopStart = new FbLabelData(currentNetwork, networkOperations.LastOpOffset);
-            CompileBlocksBody(repeatStatement, environments, networkOperations, programNetwork);
+            CompileBlocksBody(repeatStatement, environment, networkOperations, programNetwork);
             var conditionStart = new FbLabelData(currentNetwork, networkOperations.LastOpOffset);
-            _compileExpressionTree.Compile(repeatStatement.Condition, environments, programNetwork, networkOperations, StType.Bool);
-            var jumpToOutOfRepeatOp = new PostfixOperation(OpCode.JumpNot, uint.MaxValue, -1, repeatStatement.Line);
-            networkOperations.Add(jumpToOutOfRepeatOp);
+            _compileExpressions.Compile(repeatStatement.Condition, environment, programNetwork, networkOperations, StType.Bool);
+            var jumpToLoopStartOp = new PostfixOperation(OpCode.JumpNot, uint.MaxValue, -1, repeatStatement.Line);
+            networkOperations.Add(jumpToLoopStartOp);
             var positionAfterRepeatLoop = new FbLabelData(currentNetwork, networkOperations.LastOpOffset);
 
-            jumpToOutOfRepeatOp.Patch(loopStart.ToArgument());
+            jumpToLoopStartOp.Patch(loopStart.ToArgument());
 
             var (continueUsageInScope, exitUsageInScope) = networkOperations.CloseCycleScope();
 
@@ -271,19 +270,19 @@ namespace Jalmenex.STLanguage.Domain.Compilation
         }
 
 
-        private NetworkOperationsCollection CompileForLoop(ForStatement forStatement, ProgramEnvironment environments, NetworkOperationsCollection networkOperations, ProgramNetwork programNetwork)
+        private NetworkOperationsCollection CompileForLoop(ForStatement forStatement, ProgramEnvironment environment, NetworkOperationsCollection networkOperations, ProgramNetwork programNetwork)
         {
             networkOperations.OpenCycleScope();
             var currentNetwork = (ushort)programNetwork.Number;
-            Compile(forStatement.CounterVariable, environments, networkOperations, programNetwork);
+            Compile(forStatement.CounterVariable, environment, networkOperations, programNetwork);
             var loopStart = new FbLabelData(currentNetwork, networkOperations.LastOpOffset);
 
-            var counterVariable = environments.GetVariable(forStatement.CounterVariable.Target.Identifier) ?? throw new CompilationException();
+            var counterVariable = environment.GetVariable(forStatement.CounterVariable.Target.Identifier) ?? throw new CompilationException();
 
             void LoopConditionCheck()
             {
                 
-                _compileExpressionTree.Compile(forStatement.Limit, environments, programNetwork, networkOperations, StType.Int);
+                _compileExpressions.Compile(forStatement.Limit, environment, programNetwork, networkOperations, StType.Int);
                 _compileVariableAccess.Compile(counterVariable, forStatement.CounterVariable, networkOperations, programNetwork);
                 networkOperations.Add(new SimpleOperation(OpCode.Ge, -1, forStatement.Line));
                 
@@ -294,7 +293,7 @@ namespace Jalmenex.STLanguage.Domain.Compilation
                 _compileVariableAccess.Compile(counterVariable, forStatement.CounterVariable, networkOperations, programNetwork);
                 if (forStatement.Iterator != null)
                 {
-                    _compileExpressionTree.Compile(forStatement.Iterator, environments, programNetwork, networkOperations, StType.Int);
+                    _compileExpressions.Compile(forStatement.Iterator, environment, programNetwork, networkOperations, StType.Int);
                 }
                 else
                 {
@@ -302,22 +301,22 @@ namespace Jalmenex.STLanguage.Domain.Compilation
                 }
 
                 networkOperations.Add(new SimpleOperation(OpCode.Add, -1, forStatement.Line));
-                _compileVariableAssignment.CompileBySimpleType(counterVariable.Type, forStatement.CounterVariable, environments, networkOperations, programNetwork);
+                _compileVariableAssignment.CompileBySimpleType(counterVariable.Type, forStatement.CounterVariable, environment, networkOperations, programNetwork);
             }
 
             LoopConditionCheck();
 
             var jumpOffCycleOp = new PostfixOperation(OpCode.JumpNot, uint.MaxValue, -1, forStatement.Line);
             networkOperations.Add(jumpOffCycleOp);
-            CompileBlocksBody(forStatement, environments, networkOperations, programNetwork);
+            CompileBlocksBody(forStatement, environment, networkOperations, programNetwork);
             var postCycleBodyStart = new FbLabelData(currentNetwork, networkOperations.LastOpOffset);
             PostLoopCycleVariableIteration();
 
             var jumpToStartOp = new PostfixOperation(OpCode.Goto, loopStart.ToArgument(), 0, forStatement.Line);
             networkOperations.Add(jumpToStartOp);
-            var positionAfterWhileLoop = new FbLabelData(currentNetwork, networkOperations.LastOpOffset);
+            var positionAfterForLoop = new FbLabelData(currentNetwork, networkOperations.LastOpOffset);
             
-            jumpOffCycleOp.Patch(positionAfterWhileLoop.ToArgument());
+            jumpOffCycleOp.Patch(positionAfterForLoop.ToArgument());
             
             var (continueUsageInScope, exitUsageInScope) = networkOperations.CloseCycleScope();
 
@@ -328,7 +327,7 @@ namespace Jalmenex.STLanguage.Domain.Compilation
 
             foreach (var exitOperation in exitUsageInScope)
             {
-                exitOperation.Patch(positionAfterWhileLoop.ToArgument());
+                exitOperation.Patch(positionAfterForLoop.ToArgument());
             }
 
             return networkOperations;
@@ -359,10 +358,10 @@ namespace Jalmenex.STLanguage.Domain.Compilation
             return networkOperations;
         }
 
-        private NetworkOperationsCollection CompileIf(IfStatement ifStatement, ProgramEnvironment environments, NetworkOperationsCollection networkOperations, ProgramNetwork programNetwork)
+        private NetworkOperationsCollection CompileIf(IfStatement ifStatement, ProgramEnvironment environment, NetworkOperationsCollection networkOperations, ProgramNetwork programNetwork)
         {
             var currentNetwork = (ushort)programNetwork.Number;
-            _compileExpressionTree.Compile(ifStatement.Condition, environments, programNetwork, networkOperations, StType.Bool);
+            _compileExpressions.Compile(ifStatement.Condition, environment, programNetwork, networkOperations, StType.Bool);
             var jumpToNextOp = new PostfixOperation(OpCode.JumpNot, uint.MaxValue, -1, ifStatement.Line);
             networkOperations.Add(jumpToNextOp);
             var jumpOutOfExecutedBlockOps = new List<PostfixOperation>();
@@ -374,7 +373,7 @@ namespace Jalmenex.STLanguage.Domain.Compilation
                 networkOperations.Add(outOfBlock);
             }
 
-            CompileBlocksBody(ifStatement, environments, networkOperations, programNetwork);
+            CompileBlocksBody(ifStatement, environment, networkOperations, programNetwork);
             jumpToNextOp.Patch(new FbLabelData(currentNetwork, networkOperations.LastOpOffset).ToArgument());
 
             jumpToNextOp = ProcessElseIfChunk();
@@ -391,10 +390,10 @@ namespace Jalmenex.STLanguage.Domain.Compilation
                 {
                     OutOfBlockJump(elseIfStatement);
                     jumpToNextOp.Patch(new FbLabelData(currentNetwork, networkOperations.LastOpOffset).ToArgument());
-                    _compileExpressionTree.Compile(elseIfStatement.Condition, environments, programNetwork, networkOperations, StType.Bool);
+                    _compileExpressions.Compile(elseIfStatement.Condition, environment, programNetwork, networkOperations, StType.Bool);
                     jumpToNextOp = new PostfixOperation(OpCode.JumpNot, uint.MaxValue, -1, ifStatement.Line);
                     networkOperations.Add(jumpToNextOp);
-                    CompileBlocksBody(elseIfStatement, environments, networkOperations, programNetwork);
+                    CompileBlocksBody(elseIfStatement, environment, networkOperations, programNetwork);
                 }
 
                 return jumpToNextOp;
@@ -406,7 +405,7 @@ namespace Jalmenex.STLanguage.Domain.Compilation
                 {
                     OutOfBlockJump(ifStatement.Else);
                     jumpToNextOp.Patch(new FbLabelData(currentNetwork, networkOperations.LastOpOffset).ToArgument());
-                    CompileBlocksBody(ifStatement.Else, environments, networkOperations, programNetwork);
+                    CompileBlocksBody(ifStatement.Else, environment, networkOperations, programNetwork);
                 }
             }
 
@@ -414,11 +413,11 @@ namespace Jalmenex.STLanguage.Domain.Compilation
         }
 
 
-        private NetworkOperationsCollection CompileCaseOf(CaseOfStatement caseOfStatement, ProgramEnvironment environments, NetworkOperationsCollection networkOperations, ProgramNetwork programNetwork)
+        private NetworkOperationsCollection CompileCaseOf(CaseOfStatement caseOfStatement, ProgramEnvironment environment, NetworkOperationsCollection networkOperations, ProgramNetwork programNetwork)
         {
             var currentNetwork = (ushort)programNetwork.Number;
-            var jumpCaseFirstDropOps = new List<PostfixOperation>(caseOfStatement.Cases.Count);
-            _compileExpressionTree.Compile(caseOfStatement.Condition, environments, programNetwork, networkOperations, StType.Int);
+            var jumpOutOfCaseOps = new List<PostfixOperation>(caseOfStatement.Cases.Count);
+            _compileExpressions.Compile(caseOfStatement.Condition, environment, programNetwork, networkOperations, StType.Int);
             var deltaOfConditionValue = networkOperations.StackDelta;
 
             PostfixOperation ProcessCaseStatement(CaseStatement stm)
@@ -430,17 +429,17 @@ namespace Jalmenex.STLanguage.Domain.Compilation
                     if (expressions[index] is IntegerExpression ie)
                     {
                         networkOperations.Add(new PrefixOperation(OpCode.SGet, (ushort)currentDelta, 1, stm.Line));
-                        _compileExpressionTree.CompileUIntegerConstantExpression(ie, networkOperations, StType.Int);
+                        _compileExpressions.CompileUIntegerConstantExpression(ie, networkOperations, StType.Int);
                         networkOperations.Add(new SimpleOperation(OpCode.Eq, -1, stm.Line));
                     }
                     else if (expressions[index] is RangeExpression re)
                     {
                         networkOperations.Add(new PrefixOperation(OpCode.SGet, (ushort) currentDelta, 1, stm.Line));
-                        _compileExpressionTree.Compile(re.Left, environments, programNetwork, networkOperations, StType.Int);
+                        _compileExpressions.Compile(re.Left, environment, programNetwork, networkOperations, StType.Int);
                         networkOperations.Add(new SimpleOperation(OpCode.Ge, -1, stm.Line));
                         var currentDeltaForRight = networkOperations.StackDelta - deltaOfConditionValue;
                         networkOperations.Add(new PrefixOperation(OpCode.SGet, (ushort)currentDeltaForRight, 1, stm.Line));
-                        _compileExpressionTree.Compile(re.Right, environments, programNetwork, networkOperations, StType.Int);
+                        _compileExpressions.Compile(re.Right, environment, programNetwork, networkOperations, StType.Int);
                         networkOperations.Add(new SimpleOperation(OpCode.Le, -1, stm.Line));
                         networkOperations.Add(new SimpleOperation(OpCode.And, -1, stm.Line));
                     }
@@ -463,12 +462,12 @@ namespace Jalmenex.STLanguage.Domain.Compilation
 
             foreach (var caseStatement in caseOfStatement.Cases)
             {
-                var wd = ProcessCaseStatement(caseStatement);
+                var jumpToNextCaseOp = ProcessCaseStatement(caseStatement);
                 networkOperations.Add(new SimpleOperation(OpCode.Drop, -1, caseOfStatement.Line));
                 #if DEBUG
                 var stackSizeBefore = networkOperations.StackDelta;
                 #endif
-                CompileBlocksBody(caseStatement, environments, networkOperations, programNetwork);
+                CompileBlocksBody(caseStatement, environment, networkOperations, programNetwork);
                 
                 #if DEBUG
                 var stackSizeAfterBody = networkOperations.StackDelta; // результат стека блоков выражени для case должен быть = 0 для корректности кода программы
@@ -479,9 +478,9 @@ namespace Jalmenex.STLanguage.Domain.Compilation
                 #endif
 
                 var jumpAfterCaseBodyExecutedStm = new PostfixOperation(OpCode.Goto, uint.MaxValue, 0, caseStatement.Line);
-                jumpCaseFirstDropOps.Add(jumpAfterCaseBodyExecutedStm);
+                jumpOutOfCaseOps.Add(jumpAfterCaseBodyExecutedStm);
                 networkOperations.Add(jumpAfterCaseBodyExecutedStm);
-                wd.Patch(new FbLabelData(currentNetwork, networkOperations.LastOpOffset).ToArgument());
+                jumpToNextCaseOp.Patch(new FbLabelData(currentNetwork, networkOperations.LastOpOffset).ToArgument());
                 networkOperations.AddStackDelta(1);
             }
 
@@ -490,21 +489,21 @@ namespace Jalmenex.STLanguage.Domain.Compilation
 
             if (caseOfStatement.Else != null)
             {
-                CompileBlocksBody(caseOfStatement.Else, environments, networkOperations, programNetwork);
+                CompileBlocksBody(caseOfStatement.Else, environment, networkOperations, programNetwork);
             }
 
             postionAfterCaseStatement = new FbLabelData(currentNetwork, networkOperations.LastOpOffset).ToArgument();
 
-            jumpCaseFirstDropOps.ForEach(op => op.Patch(postionAfterCaseStatement));
+            jumpOutOfCaseOps.ForEach(op => op.Patch(postionAfterCaseStatement));
 
             return networkOperations;
         }
 
-        private void CompileBlocksBody(BodyStatement statement, ProgramEnvironment environments, NetworkOperationsCollection networkOperations, ProgramNetwork programNetwork)
+        private void CompileBlocksBody(BodyStatement statement, ProgramEnvironment environment, NetworkOperationsCollection networkOperations, ProgramNetwork programNetwork)
         {
             foreach (var child in statement.Body.OfType<IStatement>())
             {
-                Compile(child, environments, networkOperations, programNetwork);
+                Compile(child, environment, networkOperations, programNetwork);
             }
         }
 
@@ -545,8 +544,8 @@ namespace Jalmenex.STLanguage.Domain.Compilation
                         .Reverse()
                         .ToArray();
 
-                var size2 = (ushort)(size - expressionsAsLiterals.Length);
-                networkOperations.Add(new PrefixOperation(OpCode.MultiPush, size2, size2, -1)); // дополнительные ячейки массива
+                var extraCellsCount = (ushort)(size - expressionsAsLiterals.Length);
+                networkOperations.Add(new PrefixOperation(OpCode.MultiPush, extraCellsCount, extraCellsCount, -1)); // дополнительные ячейки массива
 
                 foreach (var literal in expressionsAsLiterals)
                 {

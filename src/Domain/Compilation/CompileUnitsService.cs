@@ -50,18 +50,18 @@ namespace Jalmenex.STLanguage.Domain.Compilation
         {
             // One network compiler is shared by every unit so all networks register in the same
             // repositories.
-            var compileFunctionToNetwork = new CompileRootStatementToNetworkService(moduleEnvironment, _programNetworkRepo, _networkLocatedFunctionRepo,
+            var compileRootStatementToNetwork = new CompileRootStatementToNetworkService(moduleEnvironment, _programNetworkRepo, _networkLocatedFunctionRepo,
                                                                                             _networkLocatedFunctionBlockRepo, _variableArrayRangeRepo, _stackLocatedVariableRepo);
             var calculateStack = new CalculateStackSizeService();
 
             // Each unit must hold exactly one function or function block root statement; anything
             // else throws before any network is compiled.
-            var compiledNetworks = (from item in (from u in units select (GetFunctionOrFunctionBlockStatement(u.AST.RootNodes), u.Environment, u.SourceFileId))
-                select item.Item1 switch 
+            var compiledNetworks = (from item in (from u in units select (Statement: GetFunctionOrFunctionBlockStatement(u.AST.RootNodes), u.Environment, u.SourceFileId))
+                select item.Statement switch 
                 {
-                    FunctionStatement stm => compileFunctionToNetwork.CompileFunction(stm, _programNetworkRepo, 
+                    FunctionStatement stm => compileRootStatementToNetwork.CompileFunction(stm, _programNetworkRepo, 
                         item.Environment, item.SourceFileId),
-                    FunctionBlockStatement stm => compileFunctionToNetwork.CompileFunctionBlock(stm, _programNetworkRepo, 
+                    FunctionBlockStatement stm => compileRootStatementToNetwork.CompileFunctionBlock(stm, _programNetworkRepo, 
                         item.Environment, item.SourceFileId),
                     _ => throw new NotSupportedException(),
                 }).ToList();

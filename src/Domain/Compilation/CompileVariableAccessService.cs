@@ -63,12 +63,12 @@ namespace Jalmenex.STLanguage.Domain.Compilation
             {
                 // Reading a function-block variable pushes one slot per array element, or one slot
                 // for a simple type.
-                int elementsOnStack = functionBlockVariable.Type is ArrayType arrayType ? arrayType.GetLength() : 1;
+                int stackMovement = functionBlockVariable.Type is ArrayType arrayType ? arrayType.GetLength() : 1;
 
                 networkOperations.Add(new AttributedOperation(
                             OpCode.LoadI, VariableAttribute.FromType(functionBlockVariable.Type,
                             VariableParameterTypes.Untyped), (ushort)functionBlockVariable.Index,
-                                                       elementsOnStack, node.Line));
+                                                       stackMovement, node.Line));
             }
 
             // The function-block case must come first because FunctionBlockTemplateVariable is
@@ -138,11 +138,11 @@ namespace Jalmenex.STLanguage.Domain.Compilation
 
             // The id slot is consumed, so the net change is element count minus one; example: a
             // 4-element array gives 3, a simple type gives 0.
-            int elementsOnStack = fbVariable.Type is ArrayType arrayType ? -1 + arrayType.GetLength() : 0;
+            int stackMovement = fbVariable.Type is ArrayType arrayType ? -1 + arrayType.GetLength() : 0;
             networkOperations.Add(new AttributedOperation(
                             OpCode.LoadIEx, VariableAttribute.FromType(fbVariable.Type,
                             VariableParameterTypes.Untyped), (ushort)fbVariable.Index,
-                                                       elementsOnStack, node.Line));
+                                                       stackMovement, node.Line));
         }
 
         internal void CompileVariableAsFunctionBlockInstance(VariableAsFunctionBlockInstance variable, ISyntaxNode node,

@@ -60,12 +60,12 @@ namespace Jalmenex.STLanguage.Domain.Compilation
             {
                 // Storing pops the value: minus the element count for arrays, minus one for simple
                 // types.
-                int elementsOnStack = functionBlockVariable.Type is ArrayType arrayType ? -arrayType.GetLength() : -1;
+                int stackMovement = functionBlockVariable.Type is ArrayType arrayType ? -arrayType.GetLength() : -1;
 
                 networkOperations.Add(new AttributedOperation(
                             OpCode.SaveI, VariableAttribute.FromType(targetType,
                             VariableParameterTypes.Untyped), (ushort)functionBlockVariable.Index,
-                                                       elementsOnStack, aStm.Line));
+                                                       stackMovement, aStm.Line));
 
                 return networkOperations;
             }
@@ -135,12 +135,12 @@ namespace Jalmenex.STLanguage.Domain.Compilation
 
             // Pops the id plus the value; example: a 3-element array gives -4, a simple type gives
             // -2.
-            int elementsOnStack = fbVariable.Type is ArrayType arrayType ? -1 - arrayType.GetLength()
+            int stackMovement = fbVariable.Type is ArrayType arrayType ? -1 - arrayType.GetLength()
                                                                          : -2;
             networkOperations.Add(new AttributedOperation(
                         OpCode.SaveIEx, VariableAttribute.FromType(fbVariable.Type,
                         VariableParameterTypes.Untyped), (ushort)fbVariable.Index,
-                                                   elementsOnStack, node.Line));
+                                                   stackMovement, node.Line));
         }
 
         public void CompileFunctionBlockArrayVariableElementFromOutside(VariableAsFunctionBlockInstance variableAsFbInstance,

@@ -52,9 +52,9 @@ namespace Jalmenex.STLanguage.Domain.Compilation
         /// Reads two bytes as little-endian. Bytes 0x34 and 0x12 give 0x1234. The index plus one
         /// must lie inside the code, or this throws.
         /// </summary>
-        public ushort GetCode(uint src, int network)
+        public ushort GetCode(uint address, int network)
         {
-            uint index = src & MaskPointerToIndex;
+            uint index = address & MaskPointerToIndex;
             var bytes = this._networkToCode[network];
             return Convert.ToUInt16((Convert.ToInt32(bytes[index + 1]) << 8) | Convert.ToInt32(bytes[index + 0]));
         }
@@ -63,9 +63,9 @@ namespace Jalmenex.STLanguage.Domain.Compilation
         /// Reads four bytes as little-endian. Bytes 01 02 03 04 give 0x04030201. It throws unless
         /// the index plus three lies inside the code.
         /// </summary>
-        public uint GetCode32(uint src, int network)
+        public uint GetCode32(uint address, int network)
         {
-            uint index = src & MaskPointerToIndex;
+            uint index = address & MaskPointerToIndex;
             var bytes = this._networkToCode[network];
             uint res = Convert.ToUInt32(bytes[index + 3]) << 8;
             res = (res | Convert.ToUInt32(bytes[index + 2])) << 8;

@@ -1,7 +1,8 @@
 namespace Jalmenex.STLanguage.Domain.Compilation
 {
     /// <summary>
-    /// Address of provided instance of function block.
+    /// Jump label: a network number and an operation offset, packed into one argument by
+    /// ToArgument. Used for every jump target.
     /// </summary>
     internal readonly struct FbLabelData
     {
@@ -24,6 +25,6 @@ namespace Jalmenex.STLanguage.Domain.Compilation
         /// Packs the network number into the low 16 bits and the op offset into the high 16 bits;
         /// example: network 2, offset 5 gives 0x00050002.
         /// </summary>
-        public uint ToArgument() => (uint)NetworkNumber | (uint)(OpOffset << 16);
+        public uint ToArgument() => NetworkNumber | (uint)(OpOffset << 16);
     }
 }

@@ -79,7 +79,7 @@ namespace Jalmenex.STLanguage.Domain.Compilation
                 outputVariables,
                 functionBlockInstanceVariables,
                 sourceFileId,
-                FromStatement(statement.DocumentationStatements));
+                DocumentationFromStatements(statement.DocumentationStatements));
 
             // A declaration may name several variables; each gets its own index but shares the
             // declaration's type, default value and description.
@@ -180,7 +180,7 @@ namespace Jalmenex.STLanguage.Domain.Compilation
             }
         }
 
-        private static FunctionBlockDocumentation FromStatement(IEnumerable<DocumentationLineStatement> documentationLineStatements)
+        private static FunctionBlockDocumentation DocumentationFromStatements(IEnumerable<DocumentationLineStatement> documentationLineStatements)
         {
             var documentations = documentationLineStatements.SelectMany(item => item.DocumentationStatements).ToList();
 

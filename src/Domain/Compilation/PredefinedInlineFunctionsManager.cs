@@ -36,7 +36,7 @@ namespace Jalmenex.STLanguage.Domain.Compilation
         {
             // Conversions with no operations compile to nothing: the argument's value on the stack
             // is reused unchanged as the result, only its declared type differs.
-            var functionTypesWithOperations = new List<(IFunction function, IEnumerable<Operation> operations)>
+            var functionsWithOperations = new List<(IFunction function, IEnumerable<Operation> operations)>
             {
                 (function: new Function(
                         "udint_to_dt",
@@ -132,7 +132,7 @@ namespace Jalmenex.STLanguage.Domain.Compilation
                     {
                         new SimpleOperation(OpCode.FloatToUlong, 0, 0),
                         new SimpleOperation(OpCode.ToBit, 0, 0)
-                    } as IEnumerable<Operation>),
+                    }),
                 (function: new Function(
                         "real_to_udint",
                         StType.Int,
@@ -197,11 +197,11 @@ namespace Jalmenex.STLanguage.Domain.Compilation
             };
 
             // PredefinedFunctions keeps the declaration order of the list above.
-            PredefinedFunctions = functionTypesWithOperations.Select(item => item.function).ToList();
+            PredefinedFunctions = functionsWithOperations.Select(item => item.function).ToList();
 
             // ToDictionary throws during type initialization if two entries have equal function
             // keys, which would make the whole class unusable.
-            _functionToOperations = functionTypesWithOperations.ToDictionary(
+            _functionToOperations = functionsWithOperations.ToDictionary(
                 pair => pair.function,
                 pair => pair.operations);
         }

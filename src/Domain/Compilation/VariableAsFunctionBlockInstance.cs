@@ -13,7 +13,7 @@ namespace Jalmenex.STLanguage.Domain.Compilation
         public VariableAsFunctionBlockInstance(string name, StType type, int index)
             : base(name, type, VariableScope.Public)
         {
-            // Indices outside 0 to 0x7FFF0 inclusive are rejected before the base values are kept.
+            // Indices outside 0 to 0x7FFF0 inclusive are rejected.
             if (index < 0 || index > 0x7FFF0)
             {
                 throw new ArgumentOutOfRangeException(nameof(index));

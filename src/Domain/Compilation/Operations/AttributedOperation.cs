@@ -5,8 +5,8 @@ using System.Linq;
 namespace Jalmenex.STLanguage.Domain.Compilation.Operations
 {
     /// <summary>
-    /// Eight-byte operation: two bytes of attribute value, two bytes of argument, then the base
-    /// four bytes, whose exact layout is set by Operation.
+    /// Eight-byte operation: four bytes of attribute value, two bytes of argument, then the base
+    /// two bytes, whose exact layout is set by Operation.
     /// </summary>
     internal class AttributedOperation : Operation
     {

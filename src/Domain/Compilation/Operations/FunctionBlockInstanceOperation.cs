@@ -6,16 +6,16 @@ namespace Jalmenex.STLanguage.Domain.Compilation.Operations
 {
     /// <summary>
     /// Six-byte operation with fixed raw operation 108 and stack movement -1: the base bytes first,
-    /// then a two-byte network label argument.
+    /// then a four-byte network label argument.
     /// </summary>
     public sealed class FunctionBlockInstanceOperation : Operation
     {
-        private readonly int _programNetwork;
+        private readonly int _programNetworkNumber;
 
         internal FunctionBlockInstanceOperation(int programNetwork, int sourceLine)
-            : base(108, -1, sourceLine)
+            : base((ushort)OpCode.CallFb, -1, sourceLine)
         {
-            _programNetwork = programNetwork;
+            _programNetworkNumber = programNetwork;
         }
 
         public override ushort Size => 6;
@@ -23,13 +23,13 @@ namespace Jalmenex.STLanguage.Domain.Compilation.Operations
         public override IEnumerable<byte> Emit()
         {
             // The network number is cast to ushort, so values above 65535 wrap silently.
-            return base.Emit().Concat(BitConverter.GetBytes(FbLabelData.FromNetworkNumberOnly((ushort)_programNetwork)
+            return base.Emit().Concat(BitConverter.GetBytes(FbLabelData.FromNetworkNumberOnly((ushort)_programNetworkNumber)
                 .ToArgument()));
         }
 
         protected override IEnumerable<object> GetEqualityAttributes()
         {
-            yield return _programNetwork;
+            yield return _programNetworkNumber;
 
             foreach (var item in base.GetEqualityAttributes())
             {
@@ -40,7 +40,7 @@ namespace Jalmenex.STLanguage.Domain.Compilation.Operations
         public override string ToString()
         {
             return $"{nameof(FunctionBlockInstanceOperation)} " +
-                $"[ProgramNetwork={_programNetwork}, " +
+                $"[ProgramNetwork={_programNetworkNumber}, " +
                 $"{nameof(RawOperation)}=0x{RawOperation:X}]";
         }
     }

@@ -42,8 +42,7 @@ namespace Jalmenex.STLanguage.Domain.Compilation.Operations
         /// </summary>
         public virtual IEnumerable<byte> Emit()
         {
-            byte[] bytes = BitConverter.GetBytes(RawOperation);
-            return bytes;
+            return BitConverter.GetBytes(RawOperation);
         }
 
         public override string ToString()

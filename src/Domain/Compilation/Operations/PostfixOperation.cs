@@ -57,9 +57,9 @@ namespace Jalmenex.STLanguage.Domain.Compilation.Operations
 
         protected override IEnumerable<object> GetEqualityAttributes()
         {
-            foreach (object get in base.GetEqualityAttributes())
+            foreach (object item in base.GetEqualityAttributes())
             {
-                yield return get;
+                yield return item;
             }
 
             yield return Argument;

@@ -89,9 +89,7 @@ namespace Jalmenex.STLanguage.Domain.Compilation.Operations
         /// </summary>
         public static uint GetArraySize(uint rawValue)
         {
-            uint size =
-                (rawValue >> 16) & ushort.MaxValue;
-            return size;
+            return (rawValue >> 16) & ushort.MaxValue;
         }
 
 
