@@ -16,7 +16,7 @@ namespace Jalmenex.STLanguage.SyntaxTree;
 public class AbstractSyntaxTree
 {
     private readonly IReadOnlyCollection<ProgramError> _parseErrors;
-    private readonly List<ProgramError> _analysErrors = new List<ProgramError>();
+    private readonly List<ProgramError> _analysisErrors = new List<ProgramError>();
 
     public AbstractSyntaxTree(
         IEnumerable<ProgramError> programErrors, IEnumerable<SyntaxNode> rootNodes, string sourceFile)
@@ -32,7 +32,7 @@ public class AbstractSyntaxTree
     /// The lists are joined on each enumeration, so later analysis errors show up without
     /// rebuilding anything.
     /// </summary>
-    public IEnumerable<ProgramError> Errors => _parseErrors.Concat(_analysErrors);
+    public IEnumerable<ProgramError> Errors => _parseErrors.Concat(_analysisErrors);
 
     public string SourceFileId { get; }
 
@@ -48,12 +48,12 @@ public class AbstractSyntaxTree
 
     public void AddErrors(IEnumerable<ProgramError> errors)
     {
-        _analysErrors.AddRange(errors);
+        _analysisErrors.AddRange(errors);
     }
 
     public void AddError(ProgramError error)
     {
-        _analysErrors.Add(error);
+        _analysisErrors.Add(error);
     }
 
     /// <summary>
@@ -61,8 +61,8 @@ public class AbstractSyntaxTree
     /// </summary>
     public void UpdateErrors(IEnumerable<ProgramError> newErrors)
     {
-        _analysErrors.Clear();
-        _analysErrors.AddRange(newErrors);
+        _analysisErrors.Clear();
+        _analysisErrors.AddRange(newErrors);
     }
 
     /// <summary>

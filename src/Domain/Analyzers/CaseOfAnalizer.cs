@@ -96,8 +96,8 @@ namespace Jalmenex.STLanguage.Domain.Analyzers
 
         internal static bool AreOverlaping(RangeExpression range, IntegerExpression literal)
         {
-            (uint start2, uint end2) = GetLimits(range);
-            return literal.Value >= start2 && literal.Value <= end2;
+            (uint start, uint end) = GetLimits(range);
+            return literal.Value >= start && literal.Value <= end;
         }
 
         /// <summary>

@@ -16,14 +16,14 @@ namespace Jalmenex.STLanguage.Domain.Analyzers
     {
         public IEnumerable<ProgramError> Analize(Jalmenex.STLanguage.SyntaxTree.SyntaxNode node, ProgramEnvironment environment)
         {
-            if (!(node.InnerNode is T repeat))
+            if (!(node.InnerNode is T statement))
             {
                 yield break;
             }
 
-            if (!StType.Bool.AreEquivalent(node.Children.SelectByInner(repeat.Condition).Type))
+            if (!StType.Bool.AreEquivalent(node.Children.SelectByInner(statement.Condition).Type))
             {
-                yield return new ProgramError(repeat.Condition,
+                yield return new ProgramError(statement.Condition,
                                               Resources.ProgramError_ConditionMustBeOfTypeBool,
                                               environment.SourceFileId);
             }

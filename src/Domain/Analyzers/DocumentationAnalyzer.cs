@@ -22,7 +22,7 @@ namespace Jalmenex.STLanguage.Domain.Analyzers
             IEnumerable<DocumentationStatement> docComments =
                 documentationLineStatements.SelectMany(item => item.DocumentationStatements);
 
-            HashSet<string> tagsNamesHash = new HashSet<string>();
+            HashSet<string> seenTagNames = new HashSet<string>();
 
             foreach (DocumentationStatement documentation in docComments)
             {
@@ -41,7 +41,7 @@ namespace Jalmenex.STLanguage.Domain.Analyzers
                                                   sourceFileId);
                 }
 
-                if (tagsNamesHash.Contains(tagName))
+                if (seenTagNames.Contains(tagName))
                 {
                     yield return new ProgramError(documentation.GeneralErrorPosition,
                                                   string.Format(Resources.ProgramError_DocumentationHasDuplicate,
@@ -50,7 +50,7 @@ namespace Jalmenex.STLanguage.Domain.Analyzers
                 }
                 else
                 {
-                    tagsNamesHash.Add(tagName);
+                    seenTagNames.Add(tagName);
                 }
             }
         }

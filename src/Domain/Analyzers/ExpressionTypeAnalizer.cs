@@ -39,10 +39,10 @@ public class ExpressionTypeAnalizer : IExpressionAnalizer
                 return AnalyzeVariableExpression(node, variableExpression, environment);
 
             case IdentifierVariableAccessByDotExpression identifierAccessExpression:
-                return AnalyzeFbOutVariableAssignment(node, identifierAccessExpression, environment);
+                return AnalyzeFbOutVariableAccess(node, identifierAccessExpression, environment);
 
             case IdentifierArrayVariableAccessByDotExpression identifierArrayAccessExpression:
-                return AnalyzeFbOutArrayVariableAssignment(node, identifierArrayAccessExpression, environment);
+                return AnalyzeFbOutArrayVariableAccess(node, identifierArrayAccessExpression, environment);
 
             case FunctionInvocationExpression funcExpr:
                 return AnalizeFunctionExpression(node, funcExpr, environment);
@@ -126,8 +126,8 @@ public class ExpressionTypeAnalizer : IExpressionAnalizer
     /// </summary>
     private IEnumerable<ProgramError> AnalizeArrayIndexInvocationExpression(SyntaxNode node, ArrayIndexInvocationExpression ai, ProgramEnvironment environment)
     {
-        var errors0 = AnalizeChildren(node, environment);
-        foreach (var childError in errors0)
+        var childErrors = AnalizeChildren(node, environment);
+        foreach (var childError in childErrors)
         {
             yield return childError;
         }
@@ -254,8 +254,8 @@ public class ExpressionTypeAnalizer : IExpressionAnalizer
 
     private IEnumerable<ProgramError> AnalizeBinaryExpression(SyntaxNode node, BinaryExpression b, ProgramEnvironment environment)
     {
-        var errors0 = AnalizeChildren(node, environment);
-        foreach (var error in errors0)
+        var childErrors = AnalizeChildren(node, environment);
+        foreach (var error in childErrors)
         {
             yield return error;
         }
@@ -299,12 +299,11 @@ public class ExpressionTypeAnalizer : IExpressionAnalizer
         IFunction function = environment.GetFunction(f.Name);
 
         node.Type = function?.Type ?? StType.Undefined;
-        var nodeType1 = node.Type;
 
-        if (nodeType1 != StType.Undefined)
+        if (node.Type != StType.Undefined)
         {            
-            var errors1 = AnalizeChildren(node, environment);
-            foreach (var error in errors1)
+            var childErrors = AnalizeChildren(node, environment);
+            foreach (var error in childErrors)
             {
                 yield return error;
             }
@@ -402,19 +401,19 @@ public class ExpressionTypeAnalizer : IExpressionAnalizer
     /// function-block template, and an output of that name. Each failure ends the analysis, and the
     /// node's type is left unset.
     /// </summary>
-    private static IEnumerable<ProgramError> AnalyzeFbOutVariableAssignment(SyntaxNode node, IdentifierVariableAccessByDotExpression v, ProgramEnvironment environment)
+    private static IEnumerable<ProgramError> AnalyzeFbOutVariableAccess(SyntaxNode node, IdentifierVariableAccessByDotExpression v, ProgramEnvironment environment)
     {
         var fbIdentifierName = v.IdentifierNameBeforeDot;
 
-        var variableFbDefinition = environment.GetVariable(fbIdentifierName)?.Type.Name;
-        if(variableFbDefinition == null)
+        var fbTypeName = environment.GetVariable(fbIdentifierName)?.Type.Name;
+        if(fbTypeName == null)
         {
             string message = string.Format(Resources.ProgramError_VariableIsNotDeclared, v.IdentifierNameBeforeDot);
             yield return new ProgramError(v, message, environment.SourceFileId);
             yield break;
         }
 
-        var fbTemplate = environment.GetFunctionBlockTemplate(variableFbDefinition);            
+        var fbTemplate = environment.GetFunctionBlockTemplate(fbTypeName);            
         if(fbTemplate == null)
         {
             yield return new ProgramError(v, string.Format(Resources.ProgramError_UnknownIdentifierInvocation, v.IdentifierNameBeforeDot), environment.SourceFileId);
@@ -439,24 +438,24 @@ public class ExpressionTypeAnalizer : IExpressionAnalizer
     /// The same as reading an output, but the output must be an array. The children are analysed
     /// first so that the index types are known before they are checked.
     /// </summary>
-    private IEnumerable<ProgramError> AnalyzeFbOutArrayVariableAssignment(SyntaxNode node, IdentifierArrayVariableAccessByDotExpression expression, ProgramEnvironment environment)
+    private IEnumerable<ProgramError> AnalyzeFbOutArrayVariableAccess(SyntaxNode node, IdentifierArrayVariableAccessByDotExpression expression, ProgramEnvironment environment)
     {
-        var errors0 = AnalizeChildren(node, environment);
-        foreach (var childError in errors0)
+        var childErrors = AnalizeChildren(node, environment);
+        foreach (var childError in childErrors)
         {
             yield return childError;
         }
 
         var fbIdentifierName = expression.IdentifierNameBeforeDot;
 
-        var variableFbDefinition = environment.GetVariable(fbIdentifierName)?.Type.Name;
-        if (variableFbDefinition == null)
+        var fbTypeName = environment.GetVariable(fbIdentifierName)?.Type.Name;
+        if (fbTypeName == null)
         {
             yield return new ProgramError(expression, string.Format(Resources.ProgramError_VariableIsNotDeclared, expression.IdentifierNameBeforeDot), environment.SourceFileId);
             yield break;
         }
 
-        var fbTemplate = environment.GetFunctionBlockTemplate(variableFbDefinition);
+        var fbTemplate = environment.GetFunctionBlockTemplate(fbTypeName);
         if (fbTemplate == null)
         {
             yield return new ProgramError(expression, string.Format(Resources.ProgramError_UnknownIdentifierInvocation, expression.IdentifierNameBeforeDot), environment.SourceFileId);

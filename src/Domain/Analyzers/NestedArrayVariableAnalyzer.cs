@@ -11,8 +11,8 @@ namespace Jalmenex.STLanguage.Domain.Analyzers
 
     /// <summary>
     /// Checks an assignment to an array input of a function block instance, written as
-    /// instance-dot-input with one index. Every early exit yields no error, so anything it cannot
-    /// resolve is left to other analyzers.
+    /// instance-dot-input with one index. A wrong index count yields an error; every other early
+    /// exit yields no error, so anything it cannot resolve is left to other analyzers.
     /// </summary>
     public class NestedArrayVariableAnalyzer  : IExpressionAnalizer
     {

@@ -25,8 +25,7 @@ namespace Jalmenex.STLanguage.Domain.Analyzers
 
             foreach (var duplication in duplications)
             {
-                var dublicateName1 = duplication.Item1.Name;
-                var errorMessage = string.Format(Jalmenex.STLanguage.Properties.Resources.ProgramError_FunctionIsAlreadyDeclared, dublicateName1);
+                var errorMessage = string.Format(Jalmenex.STLanguage.Properties.Resources.ProgramError_FunctionIsAlreadyDeclared, duplication.Item1.Name);
 
                 // The error is placed on the second function of the pair.
                 yield return new ProgramError(duplication.Item2, errorMessage, environment.SourceFileId);

@@ -35,21 +35,21 @@ namespace Jalmenex.STLanguage.Domain.Analyzers
         {
             var nodes = ast.RootNodes.ToArray();
 
-            var envormentTree = new Dictionary<ISyntaxNode, ProgramEnvironment>();
+            var environmentByNode = new Dictionary<ISyntaxNode, ProgramEnvironment>();
 
-            InitializeEnvironmentTree(nodes, ast, envormentTree, _moduleEnvironment);
+            InitializeEnvironmentTree(nodes, ast, environmentByNode, _moduleEnvironment);
         }
 
         public IEnumerable<ProgramError> AnalizeTree(AbstractSyntaxTree ast)
         {
             var roots = ast.RootNodes;
-            var envormentTree = new Dictionary<ISyntaxNode, ProgramEnvironment>();
+            var environmentByNode = new Dictionary<ISyntaxNode, ProgramEnvironment>();
 
             // Starting from the parent of an existing environment makes the rebuilt scope sit
             // beside the old one instead of nesting inside it.
             ProgramEnvironment? parentEnvironment = ast.Environment?.Parent ?? _moduleEnvironment;
 
-            InitializeEnvironmentTree(roots, ast, envormentTree, parentEnvironment);
+            InitializeEnvironmentTree(roots, ast, environmentByNode, parentEnvironment);
 
             var currentEnvironment = _moduleEnvironment;
 
@@ -81,7 +81,7 @@ namespace Jalmenex.STLanguage.Domain.Analyzers
             // a node with no entry of its own inherits the scope of the last node that had one;
             // ast.Environment, when set, overrides it.
             ProgramEnvironment CurrentNodeEnvironment(SyntaxNode n) {
-                if (envormentTree.TryGetValue(n.InnerNode, out var availableEnv))
+                if (environmentByNode.TryGetValue(n.InnerNode, out var availableEnv))
                 {
                     currentEnvironment = availableEnv;
                 }
@@ -92,7 +92,7 @@ namespace Jalmenex.STLanguage.Domain.Analyzers
         private void InitializeEnvironmentTree(
             IReadOnlyCollection<SyntaxNode> roots,
             AbstractSyntaxTree ast,
-            IDictionary<ISyntaxNode, ProgramEnvironment> envormentTree,
+            IDictionary<ISyntaxNode, ProgramEnvironment> environmentByNode,
             ProgramEnvironment parentEnvironment
         )
         {
@@ -101,7 +101,7 @@ namespace Jalmenex.STLanguage.Domain.Analyzers
             if (roots.Count == 1 && roots.First().InnerNode is ProgramStatement program)
             {
                 var programEnv = ProgramEnvironmentFactory.FromProgram(program, parentEnvironment);
-                envormentTree.Add(program, programEnv);
+                environmentByNode.Add(program, programEnv);
 
                 foreach (ISyntaxNode child in program.Children)
                 {
@@ -113,16 +113,16 @@ namespace Jalmenex.STLanguage.Domain.Analyzers
                             ? (child, programEnv)
                             : throw new NotSupportedException();
 
-                    envormentTree.Add(node, env);
+                    environmentByNode.Add(node, env);
                 }
                 return;
             }
 
             // In any other case only the first root decides the scope, and only when it is a
             // function or a function block.
-            var nodeInners = roots.FirstOrDefault()?.InnerNode;
+            var firstRootInner = roots.FirstOrDefault()?.InnerNode;
 
-            var environment = nodeInners switch
+            var environment = firstRootInner switch
             {
                 FunctionStatement functionStatement =>
                     ProgramEnvironmentFactory.FromFunction(functionStatement, parentEnvironment, ast),
@@ -139,7 +139,7 @@ namespace Jalmenex.STLanguage.Domain.Analyzers
 
             // ast.Environment is set only in this branch, never for a program file.
             ast.Environment = environment;
-            envormentTree.Add(nodeInners!, environment);
+            environmentByNode.Add(firstRootInner!, environment);
 
             ProgramEnvironment FromFunctionBlockStatement(FunctionBlockStatement functionBlockStatement)
             {

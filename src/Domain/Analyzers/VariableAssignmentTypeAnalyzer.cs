@@ -121,12 +121,11 @@ namespace Jalmenex.STLanguage.Domain.Analyzers
             var variableType = variable.Type;
             // If an array target is applied to a non-array variable, the whole variable type is
             // used and the comparison reports the mismatch.
-            var innerType =
+            return
                 target is BitAssignmentTarget ? StType.Bool :
                 target is ArrayAssignmentTarget && variableType is ArrayType arr1 ? arr1.ElementType :
                 target is IdentifierArrayVariableAccessByDotAssignmentTarget && variableType is ArrayType arr2 ? arr2.ElementType :
                 variable.Type;
-            return innerType;
         }
     }
 }

@@ -84,7 +84,7 @@ namespace Jalmenex.STLanguage.Domain.Analyzers
                 }
             }
 
-            // Also reached by an instance outside a function or function block, since the type was
+            // Also reached by an instance outside a function block, since the type was
             // set above and is no longer Undefined.
             if (type == StType.Undefined)
             {
@@ -201,8 +201,8 @@ namespace Jalmenex.STLanguage.Domain.Analyzers
             }
 
             // Each dimension holds End - Start + 1 elements, so [0..9] needs 10 values.
-            var sum = ad.Dimensions.Sum(d => d.End - d.Start + 1);
-            if (ad.DefaultValue.Children.Count() != sum)
+            var elementCount = ad.Dimensions.Sum(d => d.End - d.Start + 1);
+            if (ad.DefaultValue.Children.Count() != elementCount)
             {
                 yield return new ProgramError(ad.DefaultValue, Resources.ProgramError_DefaultValueExceedsLengthOfArray,
                     environment.SourceFileId);

@@ -41,8 +41,8 @@ public class Function : DomainTemplates.ValueObject<Function>, IFunction
     {
         // LastIndexOf gives -1 when there is no dot, so the slice starts at 0. For "A.B.F" the
         // start is 4 and "F" is returned.
-        var lastIndex = Name.LastIndexOf('.') + 1;
-        return lastIndex >= 0 ? Name[lastIndex..] : Name;
+        var nameStart = Name.LastIndexOf('.') + 1;
+        return nameStart >= 0 ? Name[nameStart..] : Name;
     }
     
     protected override IEnumerable<object> GetEqualityAttributes()

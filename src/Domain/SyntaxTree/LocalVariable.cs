@@ -24,7 +24,7 @@ public class LocalVariable : Variable, IVariableWithDefaultValue
 
     /// <summary>
     /// Array declarations take the element type from TryGetDefaultTypes alone and the dimensions
-    /// from the statement. Other declarations go through GetType, which keeps unknown type names. A
+    /// from the statement. Other declarations go through TypeFromName, which keeps unknown type names. A
     /// null statement throws ArgumentNullException.
     /// </summary>
     internal static LocalVariable FromDeclarationStatement(DeclarationStatement statement,
@@ -40,7 +40,7 @@ public class LocalVariable : Variable, IVariableWithDefaultValue
             
             not null => new LocalVariable(
                 variableName,
-                GetType(statement.TypeStatement.Type),
+                TypeFromName(statement.TypeStatement.Type),
                 statement.DefaultValue),
 
             _ => throw new ArgumentNullException(nameof(statement))
@@ -107,7 +107,7 @@ public class LocalVariable : Variable, IVariableWithDefaultValue
     /// Returns the built-in type for a known name, otherwise a new StType wrapping the raw name
     /// instead of Undefined.
     /// </summary>
-    private static StType GetType(string type)
+    private static StType TypeFromName(string type)
     {
         var result = StType.TryGetDefaultTypes(type);
         return result switch

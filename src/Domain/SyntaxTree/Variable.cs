@@ -60,10 +60,10 @@ public class Variable : ValueObject<Variable>, IVariable
     /// case-insensitively across all documentation lines; with no lines or no such tag it returns
     /// an empty string, not null.
     /// </summary>
-    protected static string? DescriptionFromStatement(IEnumerable<DocumentationLineStatement> documentationLineStatement)
+    protected static string? DescriptionFromStatement(IEnumerable<DocumentationLineStatement> documentationLineStatements)
     {
         return
-            documentationLineStatement.SelectMany(item => item.DocumentationStatements).FirstOrDefault(item =>
+            documentationLineStatements.SelectMany(item => item.DocumentationStatements).FirstOrDefault(item =>
                 item.Tag.Equals("Description", StringComparison.OrdinalIgnoreCase))?.Value ?? string.Empty;
     }
 

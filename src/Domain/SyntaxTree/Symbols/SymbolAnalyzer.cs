@@ -38,10 +38,10 @@ namespace Jalmenex.STLanguage.Domain.SyntaxTree.Symbols
             {
                 yield return symbol;
             }
-            var children = node.Children.SelectMany(n => SelectSymbolsFromNode(n, environment));
-            foreach (var child in children)
+            var childSymbols = node.Children.SelectMany(n => SelectSymbolsFromNode(n, environment));
+            foreach (var symbol in childSymbols)
             {
-                yield return child;
+                yield return symbol;
             }
         }
 
@@ -242,7 +242,7 @@ namespace Jalmenex.STLanguage.Domain.SyntaxTree.Symbols
         /// The variable symbol is placed at the last name-length characters of the statement, and
         /// the output symbol is yielded only after it, so an unresolved target suppresses both.
         /// </summary>
-        private static IEnumerable<ISymbol> From(IVariableAccessByDotExpression ivabde, AssignmentStatement assignmentStatement, ProgramEnvironment environment)
+        private static IEnumerable<ISymbol> From(IVariableAccessByDotExpression accessByDotExpression, AssignmentStatement assignmentStatement, ProgramEnvironment environment)
         {
             var variable = environment.GetVariable(assignmentStatement.Target.Identifier);
             if (variable == null)
@@ -251,16 +251,16 @@ namespace Jalmenex.STLanguage.Domain.SyntaxTree.Symbols
             var symbolColumn = assignmentStatement.Column + assignmentStatement.Length - variable.Name.Length;
             yield return new VariableSymbol(variable.Name, variable.Type, symbolOffset, variable.Name.Length, assignmentStatement.Line, symbolColumn, environment.SourceFileId);
 
-            var variableTypeName = environment.GetVariable(ivabde.IdentifierNameBeforeDot)?.Type.Name;
+            var variableTypeName = environment.GetVariable(accessByDotExpression.IdentifierNameBeforeDot)?.Type.Name;
             if (variableTypeName == null)
                 yield break;
             var template = environment.GetFunctionBlockTemplate(variableTypeName);
             if (template == null)
                 yield break;
-            var templateVariable = template.OutputVariables.FirstOrDefault(item => item.Name.Equals(ivabde.VariableName, System.StringComparison.OrdinalIgnoreCase));
+            var templateVariable = template.OutputVariables.FirstOrDefault(item => item.Name.Equals(accessByDotExpression.VariableName, System.StringComparison.OrdinalIgnoreCase));
             if (templateVariable == null)
                 yield break;
-            yield return new FunctionBlockInvocationVariableSymbol(templateVariable.Name, templateVariable.Type, ivabde, environment.SourceFileId, template.SourceFileId);
+            yield return new FunctionBlockInvocationVariableSymbol(templateVariable.Name, templateVariable.Type, accessByDotExpression, environment.SourceFileId, template.SourceFileId);
         }
 
         private static IEnumerable<ISymbol> From(AssignmentStatement assignmentStatement, InvalidAccessByDotExpression invalidAccessByDotExpression, ProgramEnvironment environment)
@@ -312,8 +312,8 @@ namespace Jalmenex.STLanguage.Domain.SyntaxTree.Symbols
             if (!others.Any()) return true;
             // Both bounds are strict, so a sibling sharing the start or end offset does not count
             // as enclosing.
-            var isStillNotFound = others.Aggregate(false, (current, syntaxNode) => current || syntaxNode.InnerNode.Offset < statement.Offset && statement.Offset + statement.Length < syntaxNode.InnerNode.Offset + syntaxNode.InnerNode.Length);
-            return !isStillNotFound;
+            var isEnclosedBySibling = others.Aggregate(false, (current, syntaxNode) => current || syntaxNode.InnerNode.Offset < statement.Offset && statement.Offset + statement.Length < syntaxNode.InnerNode.Offset + syntaxNode.InnerNode.Length);
+            return !isEnclosedBySibling;
         }
     }
 }
