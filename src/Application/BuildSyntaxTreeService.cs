@@ -13,12 +13,12 @@ namespace Jalmenex.STLanguage.Application
     public class BuildSyntaxTreeService
     {
 
-        private readonly IStaticAnalyzer _analizeAbstractSyntaxTree;
+        private readonly IStaticAnalyzer _staticAnalyzer;
 
-        public BuildSyntaxTreeService(IStaticAnalyzer analizeAbstractSyntaxTree)
+        public BuildSyntaxTreeService(IStaticAnalyzer staticAnalyzer)
         {
             // The analyzer is required up front because every build and rebuild path runs it.
-            _analizeAbstractSyntaxTree = analizeAbstractSyntaxTree ?? throw new ArgumentNullException(nameof(analizeAbstractSyntaxTree));
+            _staticAnalyzer = staticAnalyzer ?? throw new ArgumentNullException(nameof(staticAnalyzer));
         }
 
         public AbstractSyntaxTree BuildTree(string document,
@@ -70,13 +70,12 @@ namespace Jalmenex.STLanguage.Application
             try
             {
 
-                var AST = oldTree;
-                var analysis = _analizeAbstractSyntaxTree.AnalizeTree(AST);
+                var analysis = _staticAnalyzer.AnalizeTree(oldTree);
                 // UpdateErrors is used here while a fresh build uses AddErrors, so a re-check
-                // applies its findings on top of the errors the tree already had.
-                AST.UpdateErrors(analysis.Distinct());
+                // replaces the earlier analysis findings and keeps the parse errors.
+                oldTree.UpdateErrors(analysis.Distinct());
 
-                return AST;
+                return oldTree;
             }
             catch (Exception ex)
             {
@@ -91,17 +90,17 @@ namespace Jalmenex.STLanguage.Application
                                                         string sourceFileId,
                                                         ProgramEnvironment oldEnvironment = null)
         {
-            var AST = AbstractSyntaxTree.From(parsedTree, sourceFileId);
+            var ast = AbstractSyntaxTree.From(parsedTree, sourceFileId);
             // The caller's earlier environment is attached before analysis so the analyzer sees
             // it; null is allowed.
-            AST.Environment = oldEnvironment;
+            ast.Environment = oldEnvironment;
 
-            var analysis = _analizeAbstractSyntaxTree.AnalizeTree(AST).ToArray();
+            var analysis = _staticAnalyzer.AnalizeTree(ast).ToArray();
 
             // Duplicate findings are removed before they are attached.
-            AST.AddErrors(analysis.Distinct());
+            ast.AddErrors(analysis.Distinct());
 
-            return AST;
+            return ast;
         }
 
         private static ParseSyntaxTree BuildParseSyntaxTree(string document)
@@ -109,17 +108,13 @@ namespace Jalmenex.STLanguage.Application
             var tokens = new StParser.Lexer().Analyze(document);
             // Comment tokens are dropped before parsing, so the parser never receives them; the
             // full text is still passed alongside.
-            var parsedTree = new Parser().Parse([.. tokens.Where(t => t.Type != TokenType.COMMENTARY)], document);
-
-            return parsedTree;
+            return new Parser().Parse([.. tokens.Where(t => t.Type != TokenType.COMMENTARY)], document);
         }
 
         private static async Task<ParseSyntaxTree> BuildParseSyntaxTreeAsync(string document, CancellationToken token)
         {
             var tokens = await new StParser.Lexer().AnalyzeAsync(document, token);
-            var parsedTree = await new Parser().ParseAsync([.. tokens.Where(t => t.Type != TokenType.COMMENTARY)], document, token);
-
-            return parsedTree;
+            return await new Parser().ParseAsync([.. tokens.Where(t => t.Type != TokenType.COMMENTARY)], document, token);
         }
     }
 }

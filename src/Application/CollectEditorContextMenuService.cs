@@ -42,21 +42,21 @@ namespace Jalmenex.STLanguage.Application
         {
             // The sequence is materialized once because it is filtered several times below and
             // each pass would otherwise run LoadAll and SelectMany again.
-            ISymbol[] enumerable = otherSymbols.ToArray();
+            ISymbol[] allSymbols = otherSymbols.ToArray();
 
             // Variables are limited to the current source file, so renaming and navigating plain
             // variables never crosses into other units.
-            IEnumerable<IVariableSymbol> variables = enumerable
+            IEnumerable<IVariableSymbol> variables = allSymbols
                 .Where(s => s.ParentSourceFileId == sourceFile)
                 .OfType<IVariableSymbol>();
 
-            FunctionDeclarationSymbol[] declarations = enumerable
+            FunctionDeclarationSymbol[] declarations = allSymbols
                 .OfType<FunctionDeclarationSymbol>()
                 .ToArray();
 
             // Invocations that live in system units are dropped here, so renaming a function never
             // touches calls inside library sources.
-            FunctionInvocationSymbol[] invocations = enumerable
+            FunctionInvocationSymbol[] invocations = allSymbols
                 .OfType<FunctionInvocationSymbol>()
                 .Where(item => IsNotSystemUnitById(item.ParentSourceFileId))
                 .ToArray();
@@ -72,15 +72,15 @@ namespace Jalmenex.STLanguage.Application
             // variable handler. Predefined function invocations fall through to the empty default.
             return symbol switch
             {
-                VariableDeclarationSymbol d => CreateActionsFromVariableDeclaration(d, variables, enumerable, sourceFile),
+                VariableDeclarationSymbol d => CreateActionsFromVariableDeclaration(d, variables, allSymbols, sourceFile),
                 FunctionReturnVariableSymbol v => CreateActionsFromReturnVariable(v, variables, invocations, declaration),
-                FunctionBlockInvocationVariableSymbol v => CreateActionsFromFbInvocationVariable(v, enumerable),
+                FunctionBlockInvocationVariableSymbol v => CreateActionsFromFbInvocationVariable(v, allSymbols),
                 VariableSymbol v => CreateActionsFromVariableInvocation(v, variables),
                 FunctionInvocationSymbol { Function.IsPredefined: false } i =>
-                    CreateActionsFromFunctionInvocation(i, declarations, invocations, enumerable),
+                    CreateActionsFromFunctionInvocation(i, declarations, invocations, allSymbols),
                 FunctionDeclarationSymbol d => CreateActionsFromFunctionDeclaration(d, invocations, variables),
-                FunctionBlockDeclarationSymbol d => CreateActionsFromFbDeclaration(d, enumerable),
-                FunctionBlockInstanceTypeSymbol t => CreateActionsFromFbInstanceType(t, enumerable),
+                FunctionBlockDeclarationSymbol d => CreateActionsFromFbDeclaration(d, allSymbols),
+                FunctionBlockInstanceTypeSymbol t => CreateActionsFromFbInstanceType(t, allSymbols),
                 _ => Enumerable.Empty<CodeAction>()
             };
         }
@@ -88,13 +88,13 @@ namespace Jalmenex.STLanguage.Application
         /// <summary>
         /// Создание действий для объявления переменных.
         /// </summary>
-        /// <param name="d">переменная.</param>
+        /// <param name="declaration">переменная.</param>
         /// <param name="variables">список переменных в заданном контексте.</param>
         /// <param name="symbols">список всех символов.</param>
         /// <param name="sourceFileId">идентификатор текущего файла-источника.</param>
         /// <returns>набор действий для переменной.</returns>
         private static IEnumerable<CodeAction> CreateActionsFromVariableDeclaration(
-            VariableDeclarationSymbol d,
+            VariableDeclarationSymbol declaration,
             IEnumerable<IVariableSymbol> variables,
             IEnumerable<ISymbol> symbols,
             string sourceFileId)
@@ -103,12 +103,12 @@ namespace Jalmenex.STLanguage.Application
             // name-and-type matches. Function block invocation variables are then added back only
             // when their DeclarationUnitUid is this file and they share name, type and unit with
             // the declaration.
-            IVariableSymbol[] connected = GetLinkedVariableSymbols(d, variables)
+            IVariableSymbol[] connected = GetLinkedVariableSymbols(declaration, variables)
                 .Where(s => s is not VariableDeclarationSymbol and not FunctionBlockInvocationVariableSymbol)
                 .Concat(symbols
                     .OfType<FunctionBlockInvocationVariableSymbol>()
                     .Where(item => item.DeclarationUnitUid.Equals(sourceFileId, StringComparison.Ordinal))
-                    .Where(item => IsSymbolsForOneVariable(item, d)))
+                    .Where(item => IsSymbolsForOneVariable(item, declaration)))
                 .ToArray();
 
             IEnumerable<CodeAction> gotoActions = connected
@@ -118,7 +118,7 @@ namespace Jalmenex.STLanguage.Application
             // those occurrences plus the declaration itself. A variable with no usages gets no
             // rename action.
             return connected.Any()
-                ? new RenameSymbolAction(connected.Append(d)).ToEnumerable().Concat(gotoActions)
+                ? new RenameSymbolAction(connected.Append(declaration)).ToEnumerable().Concat(gotoActions)
                 : gotoActions;
         }
 
@@ -182,7 +182,7 @@ namespace Jalmenex.STLanguage.Application
         /// Создание действий для вызова функций.
         /// </summary>
         private IEnumerable<CodeAction> CreateActionsFromFunctionInvocation(
-            FunctionInvocationSymbol function,
+            FunctionInvocationSymbol invocation,
             FunctionDeclarationSymbol[] declarations,
             FunctionInvocationSymbol[] invocations,
             ISymbol[] allSymbols)
@@ -190,18 +190,18 @@ namespace Jalmenex.STLanguage.Application
             // The declaration is looked up by function name across all units, ignoring case; the
             // first match wins when several units declare the same name.
             FunctionDeclarationSymbol declaration = declarations
-                .FirstOrDefault(d => d.Function.Name.Equals(function.Function.Name, StringComparison.OrdinalIgnoreCase));
+                .FirstOrDefault(d => d.Function.Name.Equals(invocation.Function.Name, StringComparison.OrdinalIgnoreCase));
 
             if (declaration is null) yield break;
 
-            // Declarations in system units get navigation to calls and return variables, but no
-            // rename and no go to definition.
+            // Declarations in system units get navigation to calls only, with no rename and no go
+            // to definition.
             bool isNotSystem = IsNotSystemUnitById(declaration.ParentSourceFileId);
             IReadOnlyCollection<FunctionReturnVariableSymbol> returnVariables = isNotSystem
                 ? allSymbols
                     .OfType<FunctionReturnVariableSymbol>()
                     .Where(s => s.ParentSourceFileId == declaration.ParentSourceFileId &&
-                                s.FunctionName.Equals(function.Function.Name, StringComparison.OrdinalIgnoreCase))
+                                s.FunctionName.Equals(invocation.Function.Name, StringComparison.OrdinalIgnoreCase))
                     .ToArray()
                 : Array.Empty<FunctionReturnVariableSymbol>();
 
@@ -211,7 +211,7 @@ namespace Jalmenex.STLanguage.Application
                 yield return new RenameSymbolAction(used);
             }
 
-            foreach (CodeAction action in CreateGotoUsagesOfFunction(function.Function.Name, invocations)
+            foreach (CodeAction action in CreateGotoUsagesOfFunction(invocation.Function.Name, invocations)
                 .Concat(CreateGotoReturnVariablesActions(declaration, returnVariables)))
             {
                 yield return action;
@@ -421,7 +421,7 @@ namespace Jalmenex.STLanguage.Application
         /// </summary>
         /// <param name="sourceSymbol">переменная, для которой вызывается перехд.</param>
         /// <param name="inUseSymbol">переменная, использованная для построения действия.</param>
-        /// <param name="sourceFile">файл, в котором была вызвана функция.</param>
+        /// <param name="sourceFile">файл переменной, на которой стоит курсор.</param>
         /// <returns>действие.</returns>
         private static GotoCodeAction CreateActionBySymboldType(
             IVariableSymbol sourceSymbol,
@@ -449,12 +449,10 @@ namespace Jalmenex.STLanguage.Application
             string targetFunctionName,
             FunctionInvocationSymbol[] functionInvocations)
         {
-            CodeAction[] usages = functionInvocations
+            return functionInvocations
                 .Where(fi => fi.Function.Name.Equals(targetFunctionName, StringComparison.OrdinalIgnoreCase))
                 .Select(fi => new GotoUsageAction(fi, fi.ParentSourceFileId))
                 .ToArray();
-
-            return usages;
         }
 
         /// <summary>

@@ -3,7 +3,8 @@ using StParser;
 
 namespace Jalmenex.STLanguage.Application;
 /// <summary>
-/// Inherits equality from GotoCodeAction; only the constructors are defined here.
+/// Keeps reference equality, since GotoCodeAction overrides no Equals; only the constructors
+/// are defined here.
 /// </summary>
 public class GotoUsageAction : GotoCodeAction
 {

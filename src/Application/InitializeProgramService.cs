@@ -63,11 +63,11 @@ public class InitializeProgramService : IInitializeProgramService
         // units are seen together.
         _programBuilder.Analyze(functions.Concat(functionBlocks).Concat(initSystemFbBlocks).Concat(initSystemFunctions));
 
-        var units = functions.Select(item => CompilationUnit.FromTree(item, _symbolAnalyzer.SelectSymbolsFromTree(item), UnitType.Function)).ToArray();
-        var fBlocks = functionBlocks.Select(item => CompilationUnit.FromTree(item, _symbolAnalyzer.SelectSymbolsFromTree(item), UnitType.FunctionBlock)).ToArray();
+        var functionUnits = functions.Select(item => CompilationUnit.FromTree(item, _symbolAnalyzer.SelectSymbolsFromTree(item), UnitType.Function)).ToArray();
+        var functionBlockUnits = functionBlocks.Select(item => CompilationUnit.FromTree(item, _symbolAnalyzer.SelectSymbolsFromTree(item), UnitType.FunctionBlock)).ToArray();
         var systemFunctionBlockUnits = initSystemFbBlocks.Select(item => CompilationUnit.AsSystemFunctionBlock(item, _symbolAnalyzer.SelectSymbolsFromTree(item))).ToList();
         var systemFunctionUnits = initSystemFunctions.Select(item => CompilationUnit.AsSystemFunction(item, _symbolAnalyzer.SelectSymbolsFromTree(item))).ToList();
-        var allUnits = units.Concat(fBlocks).Concat(systemFunctionBlockUnits).Concat(systemFunctionUnits).ToList();
+        var allUnits = functionUnits.Concat(functionBlockUnits).Concat(systemFunctionBlockUnits).Concat(systemFunctionUnits).ToList();
 
         // Name clashes are checked across user and system units together before anything is
         // stored.
@@ -107,12 +107,12 @@ public class InitializeProgramService : IInitializeProgramService
         // The response covers user units only; system units are reported only through the
         // published events. For each kind the sequences are index-aligned: id, documentation, then
         // inputs followed by outputs.
-        return new BoundaryObjects.InitializeProgramResponce(units.Select(item => item.SourceFileId),
-            units.Select(unit => unit.Environment.GetFunction(unit.Name)?.Documentation ?? Domain.Documentation.FunctionDocumentation.Empty),
-                units.Select(item => item.Inputs.Concat(item.Outputs).ToArray()),
-            fBlocks.Select(item => item.SourceFileId), 
-            fBlocks.Select(GetFunctionBlockDocumentation),
-                fBlocks.Select(item => item.Inputs.Concat(item.Outputs).ToArray()));
+        return new BoundaryObjects.InitializeProgramResponce(functionUnits.Select(item => item.SourceFileId),
+            functionUnits.Select(unit => unit.Environment.GetFunction(unit.Name)?.Documentation ?? Domain.Documentation.FunctionDocumentation.Empty),
+                functionUnits.Select(item => item.Inputs.Concat(item.Outputs).ToArray()),
+            functionBlockUnits.Select(item => item.SourceFileId), 
+            functionBlockUnits.Select(GetFunctionBlockDocumentation),
+                functionBlockUnits.Select(item => item.Inputs.Concat(item.Outputs).ToArray()));
 
         static Domain.Documentation.FunctionBlockDocumentation GetFunctionBlockDocumentation(CompilationUnit unit)
         {

@@ -87,11 +87,11 @@ namespace Jalmenex.STLanguage.Application
             var variableIndexes = data.UnitData.GlobalVariables
                 .Select(item =>
                 {
-                    if (item is FunctionBlockTemplateVariable fbv)
-                        return (fbv.Name, fbv.Index);
+                    if (item is FunctionBlockTemplateVariable templateVariable)
+                        return (templateVariable.Name, templateVariable.Index);
 
-                    if (item is VariableAsFunctionBlockInstance fbv2)
-                        return (fbv2.Name, fbv2.Index);
+                    if (item is VariableAsFunctionBlockInstance instance)
+                        return (instance.Name, instance.Index);
 
                     // Anything that is not a block variable or an instance becomes (null, 0) and
                     // is dropped by the filter below. A duplicate name makes ToDictionary throw.
@@ -101,7 +101,7 @@ namespace Jalmenex.STLanguage.Application
                 .ToDictionary(item => item.Name, item => item.Index);
 
             var uniqueId = Guid.Parse(data.UnitData.SourceFileId);
-            var d = To(
+            var documentation = To(
                 data.UnitData.SourceFileId,
                 data.Documentation,
                 data.UnitData.Inputs.Concat(data.UnitData.Outputs).ToArray());
@@ -119,7 +119,7 @@ namespace Jalmenex.STLanguage.Application
                 globalVariables,
                 outputs,
                 data.UnitData.Name,
-                d);
+                documentation);
         }
 
         /// <summary>
@@ -133,11 +133,11 @@ namespace Jalmenex.STLanguage.Application
             var variableIndexes = unit.GlobalVariables
                 .Select(item =>
                 {
-                    if (item is FunctionBlockTemplateVariable fbv)
-                        return (fbv.Name, fbv.Index);
+                    if (item is FunctionBlockTemplateVariable templateVariable)
+                        return (templateVariable.Name, templateVariable.Index);
 
-                    if (item is VariableAsFunctionBlockInstance fbv2)
-                        return (fbv2.Name, fbv2.Index);
+                    if (item is VariableAsFunctionBlockInstance instance)
+                        return (instance.Name, instance.Index);
 
                     return default;
                 })
@@ -145,7 +145,7 @@ namespace Jalmenex.STLanguage.Application
                 .ToDictionary(item => item.Name, item => item.Index);
 
             var uniqueId = Guid.Parse(unit.SourceFileId);
-            var d = To(
+            var messageDocumentation = To(
                 unit.SourceFileId,
                 documentation,
                 unit.Inputs.Concat(unit.Outputs).ToArray());
@@ -161,7 +161,7 @@ namespace Jalmenex.STLanguage.Application
                 globalVariables,
                 outputs,
                 unit.Name,
-                d);
+                messageDocumentation);
         }
 
         /// <summary>
@@ -209,8 +209,8 @@ namespace Jalmenex.STLanguage.Application
         /// <summary>
         /// A null list of invoked functions stays null in the event rather than becoming empty.
         /// </summary>
-        public static FunctionChangedEvent To(FunctionData d) =>
-            new(ToFunction(d), d.InvokedFunctionChanges?.Select(Guid.Parse));
+        public static FunctionChangedEvent To(FunctionData data) =>
+            new(ToFunction(data), data.InvokedFunctionChanges?.Select(Guid.Parse));
 
         public static FunctionBlockChangedEvent To(FunctionBlockData data) =>
             new(ToFunctionBlock(data), data.InvokedSourceFileIds?.Select(Guid.Parse));
@@ -243,12 +243,12 @@ namespace Jalmenex.STLanguage.Application
             return variables
                 .Select(item =>
                 {
-                    if (item is FunctionBlockTemplateVariable fbv) return (fbv.Index, (Variable)fbv);
-                    if (item is VariableAsFunctionBlockInstance fbv2) return (fbv2.Index, (Variable)fbv2);
+                    if (item is FunctionBlockTemplateVariable templateVariable) return (templateVariable.Index, Variable: (Variable)templateVariable);
+                    if (item is VariableAsFunctionBlockInstance instance) return (instance.Index, Variable: (Variable)instance);
                     throw new NotSupportedException();
                 })
                 .OrderBy(item => item.Index)
-                .Select(item => item.Item2);
+                .Select(item => item.Variable);
         }
 
         private static ArrayRange To(StParser.Types.ArrayRange range) => new(range.Start, range.End);
@@ -290,15 +290,15 @@ namespace Jalmenex.STLanguage.Application
         {
             STContext.Messages.Variable result;
 
-            if (variable is FunctionBlockTemplateVariable fv)
+            if (variable is FunctionBlockTemplateVariable templateVariable)
             {
-                if (fv.Type is ArrayType at)
-                    result = new VariableAsArray(To(at.ElementType), fv.Name, To(fv.DefaultValue, fv.Type), at.Ranges.Select(To));
+                if (templateVariable.Type is ArrayType at)
+                    result = new VariableAsArray(To(at.ElementType), templateVariable.Name, To(templateVariable.DefaultValue, templateVariable.Type), at.Ranges.Select(To));
                 else
-                    result = new(To(fv.Type), fv.Name, To(fv.DefaultValue, fv.Type));
+                    result = new(To(templateVariable.Type), templateVariable.Name, To(templateVariable.DefaultValue, templateVariable.Type));
             }
-            else if (variable is VariableAsFunctionBlockInstance fv2)
-                result = new VaraibleAsFunctionBlockInstance(DataType.Int, fv2.Name, fv2.Type.Name);
+            else if (variable is VariableAsFunctionBlockInstance instance)
+                result = new VaraibleAsFunctionBlockInstance(DataType.Int, instance.Name, instance.Type.Name);
             else if (variable != null)
                 result = new(To(variable.Type), variable.Name, null);
             else

@@ -123,8 +123,8 @@ public class AddCompilationUnitService : IAddCompilationUnitService
         foreach (var functionUnit in functionUnits)
         {
             // File ids match case-insensitively; a missing or duplicate match throws.
-            var source = functionSources.SingleOrDefault(source => 
-                source.FileId.Equals(functionUnit.SourceFileId, StringComparison.OrdinalIgnoreCase)) 
+            var source = functionSources.SingleOrDefault(document => 
+                document.FileId.Equals(functionUnit.SourceFileId, StringComparison.OrdinalIgnoreCase)) 
                     ?? throw new InvalidOperationException();
             StoreUnit(functionUnit);
             _sourceDocumentRepo.Store(source);
@@ -133,8 +133,8 @@ public class AddCompilationUnitService : IAddCompilationUnitService
 
         foreach (var functionBlockUnit in functionBlockUnits)
         {
-            var source = functionBlockSources.SingleOrDefault(source => 
-                source.FileId.Equals(functionBlockUnit.SourceFileId, StringComparison.OrdinalIgnoreCase)) 
+            var source = functionBlockSources.SingleOrDefault(document => 
+                document.FileId.Equals(functionBlockUnit.SourceFileId, StringComparison.OrdinalIgnoreCase)) 
                     ?? throw new InvalidOperationException();
             StoreUnit(functionBlockUnit);
             _sourceDocumentRepo.Store(source);
@@ -148,10 +148,10 @@ public class AddCompilationUnitService : IAddCompilationUnitService
     /// Template-generated units skip CheckDeclaration and rule enforcement; only name overlap is
     /// analyzed before storing.
     /// </summary>
-    private CompilationUnitData AddNew(string sourceFileId, string source, 
+    private CompilationUnitData AddNew(string sourceFileId, string sourceCode, 
         IDomainEventHandler<CompilationUnitUpdatedEvent> unitUpdatedEventHandler, UnitType type)
     {
-        var tree = _programBuilder.BuildSyntaxTree(source, sourceFileId);
+        var tree = _programBuilder.BuildSyntaxTree(sourceCode, sourceFileId);
         var unit = CompilationUnit.FromTree(tree, _symbolAnalizer.SelectSymbolsFromTree(tree), type);
 
         _analyseNameOverlappingErrorExistance.AnalyseUnit(unit);
@@ -161,8 +161,8 @@ public class AddCompilationUnitService : IAddCompilationUnitService
         // Runs after Store so dependent units are updated against the newly stored unit.
         _updateDependentUnitsService.UpdateUnit(unit, unitUpdatedEventHandler);
 
-        _sourceDocumentRepo.Store(new UserSourceDocument(source, sourceFileId, unit.Name));
+        _sourceDocumentRepo.Store(new UserSourceDocument(sourceCode, sourceFileId, unit.Name));
         
-        return new CompilationUnitData(sourceFileId, source, unit.Name, unit.Inputs, unit.Outputs, unit.GlobalVariables);
+        return new CompilationUnitData(sourceFileId, sourceCode, unit.Name, unit.Inputs, unit.Outputs, unit.GlobalVariables);
     }
 }

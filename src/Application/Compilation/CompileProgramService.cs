@@ -53,7 +53,7 @@ namespace Jalmenex.STLanguage.Application.Compilation
 
                 // ToDictionary throws on a repeated SourceFileId; that exception is caught below
                 // and turned into an error result.
-                var nameDictionary = compilationUnits.Select(item => (item.SourceFileId, item.Name))
+                var unitNameBySourceFileId = compilationUnits.Select(item => (item.SourceFileId, item.Name))
                .ToDictionary(item => item.SourceFileId, item => item.Name);
 
                 // Networks are stored before the duplicate-name check, so a failed check still
@@ -66,11 +66,11 @@ namespace Jalmenex.STLanguage.Application.Compilation
                 EnforceUniqueTemplateNamesInvariant(compilationUnits.Select(item => item.Name));
 
 
-                foreach (var systemFb in CreateNetworkLocatedFunctionBlocks(compilationUnits,
+                foreach (var functionBlock in CreateNetworkLocatedFunctionBlocks(compilationUnits,
                     _programNetworkRepo))
                 {
-                    networkLocatedFunctionBlockRepo.Store(systemFb);
-                    variableArrayRangeRepo.StoreByFunctionBlock(systemFb);
+                    networkLocatedFunctionBlockRepo.Store(functionBlock);
+                    variableArrayRangeRepo.StoreByFunctionBlock(functionBlock);
                 }
 
 
@@ -81,12 +81,12 @@ namespace Jalmenex.STLanguage.Application.Compilation
                 // their repositories.
                 var compiledProgram = compileService.Compile(compilationUnits, moduleEnviorment);
 
-                // Every compiled network's SourceFile must be a key of nameDictionary, or a
+                // Every compiled network's SourceFile must be a key of unitNameBySourceFileId, or a
                 // KeyNotFoundException becomes the error result.
-                var networkToSourceFileId = compiledProgram.Networks.ToDictionary(n => n.ProgramNetwork.Number,
-                    n => nameDictionary[n.SourceFile]);
+                var networkToUnitName = compiledProgram.Networks.ToDictionary(n => n.ProgramNetwork.Number,
+                    n => unitNameBySourceFileId[n.SourceFile]);
 
-                return new CompileProgramResult(compiledProgram.Networks, networkToSourceFileId, compiledProgram);
+                return new CompileProgramResult(compiledProgram.Networks, networkToUnitName, compiledProgram);
             }
             catch (Exception ex)
             {
@@ -134,7 +134,7 @@ namespace Jalmenex.STLanguage.Application.Compilation
             IEnumerable<CompilationUnit> units, IProgramNetworkRepository programNetworkRepo)
         {
             // Deferred query: the lookups and the throw happen only when the caller enumerates it.
-            var systemBlocks = units
+            return units
                .Where(item => item.ContainsFunctionBlockDeclarationSymbol() && !item.ContainsFunctionDeclarationSymbol())
                .Select(item =>
                {
@@ -146,8 +146,6 @@ namespace Jalmenex.STLanguage.Application.Compilation
 
                    return new NetworkLocatedFunctionBlock(network.Value, item.Name, item.SourceFileId);
                });
-
-            return systemBlocks;
         }
 
 

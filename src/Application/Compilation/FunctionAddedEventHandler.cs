@@ -37,8 +37,8 @@ namespace Jalmenex.STLanguage.Application.Compilation
             var documentation = unit.Environment.GetFunction(unit.Name)?.Documentation ??
                 throw new InvalidOperationException();
    
-            // Several calls into one file, or one name matching units in several files, collapse
-            // to a single entry through ordinal comparison.
+            // Several calls into one file collapse to a single entry through ordinal comparison;
+            // one name matching units in several files still gives one entry per file.
             var invocationsSourceFiles = GetInvokedFunctionsSourceFileIds(unit.Symbols).Distinct(StringComparer.Ordinal)
                 .ToArray();
 
@@ -46,11 +46,11 @@ namespace Jalmenex.STLanguage.Application.Compilation
         }
 
 
-        private IEnumerable<string> GetInvokedFunctionsSourceFileIds(IEnumerable<ISymbol> ownerUnitSymbol)
+        private IEnumerable<string> GetInvokedFunctionsSourceFileIds(IEnumerable<ISymbol> ownerUnitSymbols)
         {
             // LoadByName can return several units, so one invocation may add more than one file
             // id.
-            return ownerUnitSymbol.OfType<FunctionInvocationSymbol>()
+            return ownerUnitSymbols.OfType<FunctionInvocationSymbol>()
                 .SelectMany(symbol => _unitRepository.LoadByName(symbol.Function.Name))
                 .Select(unit => unit.SourceFileId);
         }

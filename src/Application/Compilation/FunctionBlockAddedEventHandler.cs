@@ -6,8 +6,8 @@ using Jalmenex.STLanguage.Domain.SyntaxTree.Symbols;
 namespace Jalmenex.STLanguage.Application.Compilation
 {
     /// <summary>
-    /// Reports a newly added function block with the files of the functions it calls and the types
-    /// of the variables it declares.
+    /// Reports a newly added function block with the files of the functions it calls and of the
+    /// units named by the types of the variables it declares.
     /// </summary>
     internal class FunctionBlockAddedEventHandler : DomainTemplates.IDomainEventHandler<FunctionBlockAdded>
     {
@@ -31,12 +31,12 @@ namespace Jalmenex.STLanguage.Application.Compilation
 
             // Both sequences are lazy; repository lookups run only when ToArray materializes them
             // below.
-            var fncUsingFile = GetInvokedFunctionsSourceFileIds(unit.Symbols);
-            var fbUsingFile = GetInvokedFunctionBlocksSourceFileIds(unit.Symbols);
+            var invokedFunctionFileIds = GetInvokedFunctionsSourceFileIds(unit.Symbols);
+            var usedFunctionBlockFileIds = GetInvokedFunctionBlocksSourceFileIds(unit.Symbols);
 
             // Function and block dependencies are merged, then duplicates are removed with
             // case-sensitive ordinal comparison.
-            var allDependenciesFiles = fncUsingFile.Concat(fbUsingFile).Distinct(StringComparer.Ordinal).ToArray();
+            var allDependenciesFiles = invokedFunctionFileIds.Concat(usedFunctionBlockFileIds).Distinct(StringComparer.Ordinal).ToArray();
 
             var documentation = unit.Environment.GetFunctionBlockTemplate(unit.Name)?.Documentation ??
                 throw new InvalidOperationException();
@@ -49,9 +49,9 @@ namespace Jalmenex.STLanguage.Application.Compilation
                     allDependenciesFiles));
         }
 
-        private IEnumerable<string> GetInvokedFunctionsSourceFileIds(IEnumerable<ISymbol> ownerUnitSymbol)
+        private IEnumerable<string> GetInvokedFunctionsSourceFileIds(IEnumerable<ISymbol> ownerUnitSymbols)
         {
-            return ownerUnitSymbol.OfType<FunctionInvocationSymbol>()
+            return ownerUnitSymbols.OfType<FunctionInvocationSymbol>()
                 .SelectMany(symbol => _unitRepository.LoadByName(symbol.Function.Name))
                 .Select(unit => unit.SourceFileId);
         }
@@ -60,9 +60,9 @@ namespace Jalmenex.STLanguage.Application.Compilation
         /// Any declared variable whose type name matches a unit counts, so instances of other
         /// function blocks end up here.
         /// </summary>
-        private IEnumerable<string> GetInvokedFunctionBlocksSourceFileIds(IEnumerable<ISymbol> ownerUnitSymbol)
+        private IEnumerable<string> GetInvokedFunctionBlocksSourceFileIds(IEnumerable<ISymbol> ownerUnitSymbols)
         {
-            return ownerUnitSymbol.OfType<VariableDeclarationSymbol>()
+            return ownerUnitSymbols.OfType<VariableDeclarationSymbol>()
                 .SelectMany(symbol => _unitRepository.LoadByName(symbol.VariableType.Name))
                 .Select(unit => unit.SourceFileId);
         }
