@@ -13,20 +13,20 @@ namespace Jalmenex.STLanguage;
 
 public static class Extensions
 {
-    public static IEnumerable<T> ToEnumerable<T>(this T obj) => Enumerable.Repeat(obj, 1);
+    public static IEnumerable<T> ToEnumerable<T>(this T item) => Enumerable.Repeat(item, 1);
 
     public static bool IsEmpty<T>(this IEnumerable<T> enumerable) => !enumerable.Any();
 
-    public static IEnumerable<T> Append<T>(this IEnumerable<T> enumerable, T obj)
-        => enumerable.Concat(Enumerable.Repeat(obj, 1));
+    public static IEnumerable<T> Append<T>(this IEnumerable<T> enumerable, T item)
+        => enumerable.Concat(Enumerable.Repeat(item, 1));
 
-    public static void ForEach<T>(this IEnumerable<T> obj, Action<T> action)
+    public static void ForEach<T>(this IEnumerable<T> enumerable, Action<T> action)
     {
-        foreach (var item in obj)
+        foreach (var item in enumerable)
             action(item);
     }
 
-    public static IEnumerable<T> NotNull<T>(this IEnumerable<T> obj) => obj.Where(o => o != null);
+    public static IEnumerable<T> NotNull<T>(this IEnumerable<T> enumerable) => enumerable.Where(o => o != null);
 
     /// <summary>
     /// Both ends are inclusive, so a caret touching either edge counts: an element at offset 10

@@ -39,8 +39,8 @@ namespace Jalmenex.STLanguage.Backend
 
         public UInt16 LastOpOffset { get; private set; } = 0;
         /// <summary>
-        /// Peak reached above the start value plus the fixed initial size; the peak starts at zero,
-        /// not at initialStackDelta.
+        /// Highest value the running delta (which begins at initialStackDelta) reaches after an add,
+        /// plus the fixed initial size; the peak starts at zero, not at initialStackDelta.
         /// </summary>
         public int MaxStackDelta => _maxStackDelta + _initialStackSize;
 

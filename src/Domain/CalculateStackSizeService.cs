@@ -12,20 +12,20 @@ namespace Jalmenex.STLanguage.Domain
         public int CalculateByFunction(IFunction function)
         {
             // Arguments, locals and the return value of type function.Type all take stack space.
-            var stackSize = function.Arguments.Concat(function.Locals)
+            return function.Arguments.Concat(function.Locals)
                 .Select(v => v.Type)
                 .Append(function.Type)
-                .Select(CalculateByType);
-            return stackSize.Sum();
+                .Select(CalculateByType)
+                .Sum();
         }
 
         public int CalculateByFunctionArguments(IFunction function)
         {
-            var stackSize = function.Arguments
+            return function.Arguments
                 .Select(v => v.Type)
                 .Append(function.Type)
-                .Select(CalculateByType);
-            return stackSize.Sum();
+                .Select(CalculateByType)
+                .Sum();
         }
 
         public int CalculateByFunctionBlock(FunctionBlockTemplate functionBlock)
@@ -35,10 +35,10 @@ namespace Jalmenex.STLanguage.Domain
 
         public int CalculateByVariables(IEnumerable<IVariable> variables)
         {
-            var stackSize = variables
+            return variables
                 .Select(v => v.Type)
-                .Select(CalculateByType);
-            return stackSize.Sum();
+                .Select(CalculateByType)
+                .Sum();
         }
 
         public int CalculateByType(StType type)

@@ -34,8 +34,7 @@ namespace Jalmenex.STLanguage.Domain
             
             // Every unit loaded under the instance's type name is walked; an empty result counts
             // as valid, and recursion is bounded only by the nesting limit.
-            var result = _unitRepository.LoadByName(symbol.Type).All(nestedUnit => nestedUnit.Symbols.OfType<FunctionBlockInstanceTypeSymbol>().All(nestedSymbol => Verify(nestedSymbol, nestingLevel + 1)));
-            return result;
+            return _unitRepository.LoadByName(symbol.Type).All(nestedUnit => nestedUnit.Symbols.OfType<FunctionBlockInstanceTypeSymbol>().All(nestedSymbol => Verify(nestedSymbol, nestingLevel + 1)));
         }
     }
 }

@@ -89,6 +89,6 @@ namespace Jalmenex.STLanguage.Domain
             return null;
         }
 
-        private static bool IsInvocationOfUnit(FunctionInvocationSymbol func, CompilationUnit unit) => func.Function.Name.Equals(unit.Name, StringComparison.OrdinalIgnoreCase);
+        private static bool IsInvocationOfUnit(FunctionInvocationSymbol invocation, CompilationUnit unit) => invocation.Function.Name.Equals(unit.Name, StringComparison.OrdinalIgnoreCase);
     }
 }

@@ -9,7 +9,7 @@ public interface IProgramNetworkRepository
 {
     void Clear();
 
-    void Store(BusyProgramNetwork unit);
+    void Store(BusyProgramNetwork busyNetwork);
 
     ProgramNetwork? GetByStatementName(string name);
 

@@ -15,11 +15,11 @@ namespace Jalmenex.STLanguage.Domain;
 
 public sealed class ParseService : IParseService
 {
-    private readonly IStaticAnalyzer _analizeAbstractSyntaxTree;
+    private readonly IStaticAnalyzer _staticAnalyzer;
 
-    public ParseService(IStaticAnalyzer analizeAbstractSyntaxTree)
+    public ParseService(IStaticAnalyzer staticAnalyzer)
     {
-        _analizeAbstractSyntaxTree = analizeAbstractSyntaxTree;
+        _staticAnalyzer = staticAnalyzer;
     }
 
     public AbstractSyntaxTree ParseSourceCode(string sourceCode, string sourceFileId)
@@ -33,7 +33,7 @@ public sealed class ParseService : IParseService
             var parser = new StParser.Parsers.Parser();
             var parsedTree = parser.Parse(tokens, sourceCode);
             var ast = AbstractSyntaxTree.From(parsedTree, sourceFileId);
-            _analizeAbstractSyntaxTree.UpdateTree(ast);
+            _staticAnalyzer.UpdateTree(ast);
 
             return ast;
         }
@@ -54,9 +54,7 @@ public sealed class ParseService : IParseService
                 .ToArray();
 
         var parser = new StParser.Parsers.Parser();
-        var parsedTree = parser.Parse(tokens, sourceCode);
-
-        return parsedTree;
+        return parser.Parse(tokens, sourceCode);
 
     }
 }

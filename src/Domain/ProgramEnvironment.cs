@@ -93,10 +93,10 @@ public class ProgramEnvironment : Entity<string>
     {
         var constantName = name.ToLowerInvariant();
         
-        if (!_constants.TryGetValue(constantName, out var variable))
-            variable = Parent?.GetConstant(constantName);
+        if (!_constants.TryGetValue(constantName, out var constant))
+            constant = Parent?.GetConstant(constantName);
 
-        return variable;
+        return constant;
     }
 
     public IEnumerable<IVariable> GetAllVariables()
@@ -148,13 +148,13 @@ public class ProgramEnvironment : Entity<string>
     {
         var functionBlockName = name.ToLowerInvariant();
         
-        if (!_predefinedFunctionBlockTemplates.TryGetValue(functionBlockName, out var functionBlockType) 
-            && !_localScopeFunctionBlocks.TryGetValue(functionBlockName, out functionBlockType))
+        if (!_predefinedFunctionBlockTemplates.TryGetValue(functionBlockName, out var functionBlockTemplate) 
+            && !_localScopeFunctionBlocks.TryGetValue(functionBlockName, out functionBlockTemplate))
         {
-            functionBlockType = Parent?.GetFunctionBlockTemplate(functionBlockName);
+            functionBlockTemplate = Parent?.GetFunctionBlockTemplate(functionBlockName);
         }
 
-        return functionBlockType;
+        return functionBlockTemplate;
     }
 
     public void AddFunctionToScope(IFunction function)
@@ -195,14 +195,12 @@ public class ProgramEnvironment : Entity<string>
 
     static ProgramEnvironment CreateGlobalEnvironment()
     {
-        var environment = new ProgramEnvironment(
+        return new ProgramEnvironment(
             Enumerable.Empty<Variable>(), 
             null, 
             PredefinedInlineFunctionsManager.PredefinedFunctions,
             SystemConstantManager.SystemConstants
             );
-        
-        return environment;
     }
 
     /// <summary>

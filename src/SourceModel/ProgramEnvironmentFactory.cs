@@ -59,7 +59,7 @@ public class ProgramEnvironmentFactory
     {
         var args = SelectVariables(functionStatement.InputVariables.Variables, VariableScope.Public).ToArray();
         var locals = SelectLocalVariables(functionStatement.LocalVariables.Variables).ToArray();
-        var docs = FromStatement(functionStatement.DocumentationStatements);
+        var docs = DocumentationFromStatements(functionStatement.DocumentationStatements);
         
         var function = new Function(
             functionStatement.Name,
@@ -71,14 +71,14 @@ public class ProgramEnvironmentFactory
 
         // The return value is exposed as a variable named after the function without its
         // namespace, so the body can assign to it.
-        var result = new FunctionReturnVariable(function.GetNameWithoutNamespace(), function);
+        var returnVariable = new FunctionReturnVariable(function.GetNameWithoutNamespace(), function);
         
         // Locals come first, so a local whose name matches an argument or the return variable wins
         // under Distinct; the return variable is kept only if no local or argument has its name.
         var variables =
             Extensions.Append(
                     locals.Concat(args),
-                    result)
+                    returnVariable)
                 .Distinct(new VariableComparer());
 
         parent?.AddFunctionToScope(function);
@@ -130,7 +130,7 @@ public class ProgramEnvironmentFactory
                 SelectArgs(f).ToArray(),
                 SelectLocals(f).ToArray(),
                 false,
-                FromStatement(f.DocumentationStatements)))
+                DocumentationFromStatements(f.DocumentationStatements)))
             .Distinct(new FunctionComparer());
 
         var variables = program.Children.OfType<VariableStatement>()
@@ -185,7 +185,7 @@ public class ProgramEnvironmentFactory
     /// Tags are matched case-insensitively and the first matching tag wins; missing tags give empty
     /// strings, except Password, which stays null.
     /// </summary>
-    private static FunctionDocumentation FromStatement(IEnumerable<DocumentationLineStatement> documentations)
+    private static FunctionDocumentation DocumentationFromStatements(IEnumerable<DocumentationLineStatement> documentations)
     {
         var documentationStatements =
             documentations.SelectMany(item => item.DocumentationStatements).ToList();

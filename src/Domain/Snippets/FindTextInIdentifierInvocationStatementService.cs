@@ -10,7 +10,7 @@ public class FindTextInIdentifierInvocationStatementService : IFindTextInStateme
 {
     public string FindBy(string textBeforeInLine)
     {
-        int length = textBeforeInLine.LastIndexOfAny(new []{'.', '(', ','});
-        return textBeforeInLine[(length + 1)..].TrimEnd(' ');
+        int separatorIndex = textBeforeInLine.LastIndexOfAny(new []{'.', '(', ','});
+        return textBeforeInLine[(separatorIndex + 1)..].TrimEnd(' ');
     }
 }

@@ -35,7 +35,7 @@ namespace Jalmenex.STLanguage.Infrastructure.Adapters
         private readonly ISourceDocumentRepository _sourceDocumentRepo;
         private readonly IDomainEventHandler<FunctionAdded> _functionAddedHandler;
         private readonly IDomainEventHandler<FunctionBlockAdded> _functionBlockAddedHandler;
-        private ICollectEditorContextMenuService _buildEditorContextMenuService;
+        private ICollectEditorContextMenuService _collectEditorContextMenuService;
 
         public CompilationModule(
             IUnitRepository unitRepository,
@@ -48,7 +48,7 @@ namespace Jalmenex.STLanguage.Infrastructure.Adapters
             SymbolAnalyzer symbolAnalizer,
             IInitializeProgramService initializeProgramService,
             IOutputAdapter outputAdapter,
-            ICollectEditorContextMenuService buildEditorContextMenuService
+            ICollectEditorContextMenuService collectEditorContextMenuService
             )
         {
             this._moduleEnvironment = moduleEnvironment;
@@ -59,7 +59,7 @@ namespace Jalmenex.STLanguage.Infrastructure.Adapters
             this._addCompilationUnitService = addCompilationUnitService;
             this._symbolAnalizer = symbolAnalizer;
             this._initializeProgramService = initializeProgramService;
-            this._buildEditorContextMenuService = buildEditorContextMenuService;
+            this._collectEditorContextMenuService = collectEditorContextMenuService;
             // A unit's rule errors come from recursion detection and from invalid function block
             // invocation nesting; the nesting check is given a limit of 8.
             this._enforceCompilationUnitRules = new OrCompilationUnitRules(new DetectRecursionService(this._unitsRepository),
@@ -186,9 +186,9 @@ namespace Jalmenex.STLanguage.Infrastructure.Adapters
             this._unitsRepository.Store(updatedUnit);
 
             // Unit names are compared ignoring case, so a change in case alone is not a rename.
-            var roleRenamed = !updatedUnit.Name.Equals(originalUnit.Name, StringComparison.OrdinalIgnoreCase);
+            var unitRenamed = !updatedUnit.Name.Equals(originalUnit.Name, StringComparison.OrdinalIgnoreCase);
 
-            if (roleRenamed)
+            if (unitRenamed)
             {
                 // On a rename the old name leaves the scope; OnUnitNameChanged also raises the
                 // update event, so the event fires once on either branch.
@@ -202,7 +202,7 @@ namespace Jalmenex.STLanguage.Infrastructure.Adapters
             // Removing the old name here repeats what OnUnitNameChanged already did for a rename.
             if (!updatedUnit.AreSignaturesEquivalent(originalUnit))
             {
-                if (roleRenamed)
+                if (unitRenamed)
                 {
                     this._moduleEnvironment.RemoveUnitFromScope(originalUnit.Name);
                 }
@@ -222,7 +222,7 @@ namespace Jalmenex.STLanguage.Infrastructure.Adapters
 
         public IEnumerable<CodeAction> GetActionsForUnit(string sourceFile, int offset, int selectionLength)
         {
-            return this._buildEditorContextMenuService.CollectByCaretPosition(offset, selectionLength, sourceFile);
+            return this._collectEditorContextMenuService.CollectByCaretPosition(offset, selectionLength, sourceFile);
         }
 
         public IEnumerable<ProgramError> Errors => this._unitsRepository.LoadAll().SelectMany(u => u.Errors);

@@ -25,10 +25,8 @@ namespace Jalmenex.STLanguage.Infrastructure.Adapters
         /// </summary>
         public NetworkLocatedFunctionBlock LoadByName(string functionBlockName)
         {
-            var functionBlock = this._functionBlocks.Values
+            return this._functionBlocks.Values
                .FirstOrDefault(item => string.Equals(item.FunctionBlockTemplateName, functionBlockName, StringComparison.OrdinalIgnoreCase));
-
-            return functionBlock;
         }
     }
 }

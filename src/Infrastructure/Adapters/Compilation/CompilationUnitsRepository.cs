@@ -36,7 +36,7 @@ public class CompilationUnitsRepository : IUnitRepository, IUnitCollection
         // this same unit is not yet matched by name unless an older version is present.
         var newNames = unit
             .Symbols
-            .Select(ConvertToString)
+            .Select(GetInvokedUnitName)
             .Where(item => item != null)
             .ToArray();
         
@@ -218,7 +218,7 @@ public class CompilationUnitsRepository : IUnitRepository, IUnitCollection
         if (oldUnit == null) return false;
 
         var oldNames = oldUnit.Symbols
-            .Select(ConvertToString)
+            .Select(GetInvokedUnitName)
             .Where(item => item != null)
             .ToHashSet(StringComparer.InvariantCultureIgnoreCase!)!;
 
@@ -230,7 +230,7 @@ public class CompilationUnitsRepository : IUnitRepository, IUnitCollection
         return oldNames.Any();
     }
 
-    private string? ConvertToString(ISymbol symbol)
+    private string? GetInvokedUnitName(ISymbol symbol)
     {
         return symbol switch
         {

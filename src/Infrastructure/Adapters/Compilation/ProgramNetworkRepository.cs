@@ -29,9 +29,9 @@ public sealed class ProgramNetworkRepository : IProgramNetworkRepository
             .First(item => _programNetworks.Values.All(n => n.Network.Number != item)));
     }
 
-    public void Store(BusyProgramNetwork unit)
+    public void Store(BusyProgramNetwork busyNetwork)
     {
-        _programNetworks[unit.UnitName.ToLowerInvariant()] = unit;
+        _programNetworks[busyNetwork.UnitName.ToLowerInvariant()] = busyNetwork;
     }
 
     public void StoreNetworkToCall(ProgramNetwork networkToCall, ProgramNetwork parent)
